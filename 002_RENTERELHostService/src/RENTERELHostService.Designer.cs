@@ -1,0 +1,22 @@
+namespace RENTEREL.Host.Service
+{
+    public partial class RENTERELHostService
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "RENTEREL Host Service";
+        }
+    }
+}
