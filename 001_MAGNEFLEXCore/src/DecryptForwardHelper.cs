@@ -17,7 +17,7 @@ using System.Security.Cryptography.X509Certificates;
 
 using MAGNEFLEX.Core;
 using MAGNEFLEX.Core.DecryptAndForwardV2WS;
-using MAGNEFLEX.Processor;
+using RENTEREL.Processor;
 
 using MAGNEFLEXFunctionType = MAGNEFLEX.Core.MAGNEFLEXCommon.MAGNEFLEXFunctionType;
 using MAGNEFLEXFaultException = MAGNEFLEX.Core.MAGNEFLEXCommon.MAGNEFLEXFaultException;

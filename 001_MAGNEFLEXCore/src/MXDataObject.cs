@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MAGNEFLEXCommon;
+using static MAGNEFLEX.Core.MAGNEFLEXCommon;
 using FENLAFEN;
 using System.Runtime.Serialization;
 

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 
-using MAGNEFLEXCommon;
+using static MAGNEFLEX.Core.MAGNEFLEXCommon;
 using MAGNEFLEX;
 using MAGNEFLEX.Core.MPPGV3WS;
 namespace MAGNEFLEX.Core
