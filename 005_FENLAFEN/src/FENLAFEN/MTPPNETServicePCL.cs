@@ -77,7 +77,7 @@ namespace FENLAFEN {
 
             setState(MTServiceState.SERVICE_CONNECTING);
 
-            tcpDevice.Open(ip_address, 26).ContinueWith(t =>
+            tcpDevice.Open(ip_address, (int)UInt32.Parse(port_number)).ContinueWith(t =>
             {
                 if (t.Result == true)
                 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FENLAFEN.Win32;
-using FENLAFEN.Win32.Win32BLE;
+using static FENLAFEN.Win32.Win32BLE;
 
 namespace FENLAFEN.WindowsBLE
 {
