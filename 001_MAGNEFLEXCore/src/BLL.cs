@@ -106,7 +106,10 @@ namespace MAGNEFLEX.Core
                 }
                 else if (ACTIVEPAYMENTSERVICE.Equals("DecryptAndForward") == true)
                 {
-
+                    for (int Index = 0; Index < lpRequest.Length; Index++)
+                    {
+                        lpResponse[Index] = m_DecryptForwardHelper.ProcessReferenceID(lpRequest[Index]);
+                    }
                 }
                 
 
