@@ -1,4 +1,4 @@
-using RENTEREL.Lib.Controllers;
+using MAGNEFLEX.Lib.Controllers;
 using System.Web.Http;
 using System.Web.Http.Cors;
 using System.Web.Http.Description;
@@ -9,7 +9,7 @@ namespace RENTEREL.Host.Service
     /// Every origin, header and method is allowed, given EnableCors on the configuration.
     /// </summary>
     [EnableCors(origins: "*", headers: "*", methods: "*")]
-    public class RENTERELHostController : RENTERELController
+    public class RENTERELHostController : MAGNEFLEXController
     {
     }
 }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="MAGNEFLEX.Lib.WebApiApplication" Language="C#" %>
