@@ -115,6 +115,7 @@ namespace MAGNEFLEX.Core
         /// can arrive without a code; it is reported as 107, the gateway failure code.
         /// </summary>
         [Serializable]
+        [KnownType(typeof(KeyValuePair<string, string>[]))]
         public class MAGNEFLEXFaultException : FaultException
         {
             public KeyValuePair<string, string>[] AdditionalData { get; set; }
@@ -131,18 +132,22 @@ namespace MAGNEFLEX.Core
                 AdditionalData = lpAdditionalData;
             }
 
+            /// <summary>
+            /// The fault is a field of the response objects, so serializers write it through
+            /// GetObjectData and read it back through this constructor. Only the fault's own fields
+            /// are written (message, code, transaction): Mono's FaultException does not implement
+            /// GetObjectData.
+            /// </summary>
             protected MAGNEFLEXFaultException(SerializationInfo info, StreamingContext context)
-                : base(info, context)
+                : this(info.GetString("MagTranID"), info.GetString("CustomerTransactionID"), info.GetString("FaultCode"), info.GetString("Message"),
+                      (KeyValuePair<string, string>[])info.GetValue("AdditionalData", typeof(KeyValuePair<string, string>[])))
             {
+                TransactionUTCTimestamp = info.GetString("TransactionUTCTimestamp");
             }
 
-            /// <summary>
-            /// The fault is a field of the response objects, so its code and transaction fields
-            /// are written out with the exception's own ones.
-            /// </summary>
             public override void GetObjectData(SerializationInfo info, StreamingContext context)
             {
-                base.GetObjectData(info, context);
+                info.AddValue("Message", Message);
                 info.AddValue("FaultCode", Code.Name);
                 info.AddValue("MagTranID", MagTranID);
                 info.AddValue("CustomerTransactionID", CustomerTransactionID);
