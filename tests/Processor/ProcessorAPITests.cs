@@ -21,6 +21,10 @@ namespace MAGNEFLEX.Tests.Processor
             var lApi = new ProcessorAPI();
             string lListFile = "ProcessorAPITests.TagRemoveList.txt";
             File.WriteAllText(Path.Combine(lApi.getAssemblyDirectory(), lListFile), "<Junk/>\n\n<Extra>1</Extra>\n");
+            // Under Mono, in the test's AppDomain the first HTML decoding swaps in System.Web's
+            // configuration, whose appSettings are empty and writable; CleanupResponse decodes
+            // before it reads the key, so the key is set after one decoding.
+            lApi.CleanupResponse("a&amp;b", "JSON");
             string lSaved = ConfigurationManager.AppSettings[TAG_LIST_KEY];
             ConfigurationManager.AppSettings[TAG_LIST_KEY] = lListFile;
             try
