@@ -6,10 +6,10 @@
 // - a card request (03) or manual entry (11) gives card data: masked tracks from the PAN (first 6 and
 //   last 4 digits shown), "encrypted" tracks that are the plain track bytes, a MagnePrint hash of PAN
 //   and KSN, the KSN (a counter raised per transaction) and the 12-byte serial;
-// - a start-EMV (A2) gives an ARQC (TLV layout of /tmp/protocol.md, kept in the project's notes) that
-//   echoes its amount, cash back and transaction type; the ARPC (A4) then gives a batch whose status
-//   DFDF1A is 00 when the ARPC's 8A is 3030 and 01 otherwise; an ARPC without a transaction in
-//   progress is only acknowledged;
+// - a start-EMV (A2) gives an ARQC (built in StartEMV, with the tags that 001's MTEMVTLVParser
+//   reads) that echoes its amount, cash back and transaction type; the ARPC (A4) then gives a batch
+//   whose status DFDF1A is 00 when the ARPC's 8A is 3030 and 01 otherwise; an ARPC without a
+//   transaction in progress is only acknowledged;
 // - a signature request (05) gives a stroke drawn from its wait, tones and options bytes;
 // - EMV tags (A1): a set writes, deletes or erases in a tag store shared by all connections, a get
 //   reads it;
