@@ -77,7 +77,7 @@ namespace MAGNEFLEX.Core
         #region Declarations
 
         //MAGNEFLEX Version 3.0.4 Modification[2]. Keep one card swipe event init outside (in the parent class MTPPSCRA).
-        private MTPPSCRANET.MTPPSCRA m_MTPPSCRA = new MTPPSCRANET.MTPPSCRA();
+        protected MTPPSCRANET.MTPPSCRA m_MTPPSCRA = new MTPPSCRANET.MTPPSCRA();
         //END MAGNEFLEX Version 3.0.4 Modification[2].
         
         private EventWaitHandle m_HandleSignatureWaitComplete;
