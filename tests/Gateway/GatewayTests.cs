@@ -1,0 +1,155 @@
+extern alias GatewayStandIn;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Configuration.Internal;
+using System.Reflection;
+using System.ServiceModel;
+using Xunit;
+using StandIn = GatewayStandIn::GatewayStandIn;
+
+namespace MAGNEFLEX.Tests.Gateway
+{
+    /// <summary>The gateway stand-in, in process, on the ports of the endpoints in tests/App.config.</summary>
+    public sealed class GatewayStandInFixture : IDisposable
+    {
+        public StandIn.StandIn m_StandIn;
+
+        public GatewayStandInFixture()
+        {
+            TestConfiguration.Keep();
+            Open();
+        }
+
+        public void Open()
+        {
+            m_StandIn = new StandIn.StandIn(19101, 19102, Credentials("MPPG_"), Credentials("DECRYPTANDFORWARD_"));
+        }
+
+        static StandIn.Credentials Credentials(string lPrefix)
+        {
+            return new StandIn.Credentials(ConfigurationManager.AppSettings[lPrefix + "CustomerCode"], ConfigurationManager.AppSettings[lPrefix + "UserName"], ConfigurationManager.AppSettings[lPrefix + "Password"]);
+        }
+
+        public void Dispose()
+        {
+            m_StandIn.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Under Mono the first HTML decoding (System.Web: ProcessorAPI, DecryptForwardHelper) switches the
+    /// AppDomain to System.Web's configuration, which in a test AppDomain (no entry assembly) has none of
+    /// tests/App.config: no appSettings, no WCF client endpoints. Keep makes that one-time switch now, then
+    /// serves every section from tests/App.config again except appSettings, which stay System.Web's
+    /// writable collection (tests set keys in it), filled with the values of tests/App.config.
+    /// </summary>
+    static class TestConfiguration
+    {
+        public static void Keep()
+        {
+            lock (typeof(TestConfiguration))
+            {
+                FieldInfo lField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                System.Web.HttpUtility.HtmlDecode("&amp;");
+                var lWeb = lField == null ? null : lField.GetValue(null) as IInternalConfigSystem;
+                if (lWeb == null || lWeb.GetType().FullName != "System.Web.Configuration.HttpConfigurationSystem")
+                {
+                    return;
+                }
+                var lTest = (IInternalConfigSystem)Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
+                var lAppSettings = (NameValueCollection)lWeb.GetSection("appSettings");
+                var lTestSettings = (NameValueCollection)lTest.GetSection("appSettings");
+                foreach (string lKey in lTestSettings)
+                {
+                    if (lAppSettings[lKey] == null)
+                    {
+                        lAppSettings[lKey] = lTestSettings[lKey];
+                    }
+                }
+                lField.SetValue(null, new Sections { m_Test = lTest, m_Web = lWeb });
+            }
+        }
+
+        class Sections : IInternalConfigSystem
+        {
+            public IInternalConfigSystem m_Test, m_Web;
+            public object GetSection(string lName) { return (lName == "appSettings" ? m_Web : m_Test).GetSection(lName); }
+            public void RefreshConfig(string lName) { }
+            public bool SupportsUserConfig { get { return false; } }
+        }
+    }
+
+    [Collection("Gateway")]
+    public class GatewayTests : IClassFixture<GatewayStandInFixture>
+    {
+        readonly GatewayStandInFixture m_Fixture;
+
+        public GatewayTests(GatewayStandInFixture lFixture)
+        {
+            m_Fixture = lFixture;
+        }
+
+        // A token the gateway issued: a swipe sent to it through the project's own client.
+        static string IssueToken()
+        {
+            var lSwipe = new Core.MPPGV3WS.ProcessCardSwipeRequest
+            {
+                Authentication = new Core.MPPGV3WS.Authentication { CustomerCode = ConfigurationManager.AppSettings["MPPG_CustomerCode"], Username = ConfigurationManager.AppSettings["MPPG_UserName"], Password = ConfigurationManager.AppSettings["MPPG_Password"] },
+                CardSwipeInput = new Core.MPPGV3WS.CardSwipeInput { EncryptedCardSwipe = new Core.MPPGV3WS.EncryptedCardSwipe { Track2 = "4111111111111111=2812" } },
+                TransactionInput = new Core.MPPGV3WS.TransactionInput { TransactionType = Core.MPPGV3WS.TransactionType.SALE, Amount = 1.00m },
+            };
+            return new Core.MPPGV3WS.MPPGv3ServiceClient().ProcessCardSwipe(new[] { lSwipe })[0].TransactionOutput.Token;
+        }
+
+        static Core.ProcessTokenRequest TokenSale(string lToken)
+        {
+            return new Core.ProcessTokenRequest { Token = lToken, TransactionInput = new Core.TokenTransactionInput { TransactionType = Core.TransactionType.SALE, Amount = 12.50m } };
+        }
+
+        static Core.ProcessReferenceIDRequest Void(string lReference)
+        {
+            return new Core.ProcessReferenceIDRequest { TransactionInput = new Core.ReferenceIDTransactionInput { TransactionType = Core.TransactionType.VOID, ReferenceTransactionID = lReference } };
+        }
+
+        [Fact]
+        public void TokenSaleThenVoidOfItsMagTranIDAreApproved()
+        {
+            var lSale = new Core.MAGNEFLEXService().ProcessToken(new[] { TokenSale(IssueToken()) })[0];
+            Assert.Null(lSale.MAGNEFLEXFaultException);
+            Assert.True(lSale.TransactionOutput.IsTransactionApproved);
+
+            var lVoid = new Core.MAGNEFLEXService().ProcessReferenceID(new[] { Void(lSale.MagTranID) })[0];
+            Assert.True(lVoid.TransactionOutput.IsTransactionApproved);
+            Assert.NotEqual(lSale.MagTranID, lVoid.MagTranID);
+        }
+
+        [Fact]
+        public void UnknownReferenceIsDeclinedAndWrongPasswordIsTheGatewaysFault()
+        {
+            var lWrongPassword = Void("no-such-transaction");
+            lWrongPassword.AdditionalRequestData = new[] { new KeyValuePair<string, string>("AUTHENTICATION", "<Authentication><UserName>" + ConfigurationManager.AppSettings["MPPG_UserName"] + "</UserName><CustomerCode>" + ConfigurationManager.AppSettings["MPPG_CustomerCode"] + "</CustomerCode><Password>wrong</Password></Authentication>") };
+
+            var lResponses = new Core.MAGNEFLEXService().ProcessReferenceID(new[] { Void("no-such-transaction"), lWrongPassword });
+            Assert.False(lResponses[0].TransactionOutput.IsTransactionApproved);
+            Assert.Equal("05", lResponses[0].TransactionOutput.TransactionStatus);
+            Assert.Equal("401", lResponses[1].MAGNEFLEXFaultException.Code.Name);
+        }
+
+        [Fact]
+        public void GatewayDownIsFault107()
+        {
+            m_Fixture.Dispose();
+            try
+            {
+                var lFault = Assert.Throws<FaultException<Core.MAGNEFLEXException>>(() => new Core.MAGNEFLEXService().ProcessToken(new[] { TokenSale("any") }));
+                Assert.Equal("107", lFault.Code.Name);
+            }
+            finally
+            {
+                m_Fixture.Open();
+            }
+        }
+    }
+}
