@@ -1,10 +1,7 @@
 extern alias GatewayStandIn;
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
-using System.Configuration.Internal;
-using System.Reflection;
 using System.ServiceModel;
 using Xunit;
 using StandIn = GatewayStandIn::GatewayStandIn;
@@ -18,7 +15,6 @@ namespace MAGNEFLEX.Tests.Gateway
 
         public GatewayStandInFixture()
         {
-            TestConfiguration.Keep();
             Open();
         }
 
@@ -35,49 +31,6 @@ namespace MAGNEFLEX.Tests.Gateway
         public void Dispose()
         {
             m_StandIn.Dispose();
-        }
-    }
-
-    /// <summary>
-    /// Under Mono the first HTML decoding (System.Web: ProcessorAPI, DecryptForwardHelper) switches the
-    /// AppDomain to System.Web's configuration, which in a test AppDomain (no entry assembly) has none of
-    /// tests/App.config: no appSettings, no WCF client endpoints. Keep makes that one-time switch now, then
-    /// serves every section from tests/App.config again except appSettings, which stay System.Web's
-    /// writable collection (tests set keys in it), filled with the values of tests/App.config.
-    /// </summary>
-    static class TestConfiguration
-    {
-        public static void Keep()
-        {
-            lock (typeof(TestConfiguration))
-            {
-                FieldInfo lField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-                System.Web.HttpUtility.HtmlDecode("&amp;");
-                var lWeb = lField == null ? null : lField.GetValue(null) as IInternalConfigSystem;
-                if (lWeb == null || lWeb.GetType().FullName != "System.Web.Configuration.HttpConfigurationSystem")
-                {
-                    return;
-                }
-                var lTest = (IInternalConfigSystem)Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
-                var lAppSettings = (NameValueCollection)lWeb.GetSection("appSettings");
-                var lTestSettings = (NameValueCollection)lTest.GetSection("appSettings");
-                foreach (string lKey in lTestSettings)
-                {
-                    if (lAppSettings[lKey] == null)
-                    {
-                        lAppSettings[lKey] = lTestSettings[lKey];
-                    }
-                }
-                lField.SetValue(null, new Sections { m_Test = lTest, m_Web = lWeb });
-            }
-        }
-
-        class Sections : IInternalConfigSystem
-        {
-            public IInternalConfigSystem m_Test, m_Web;
-            public object GetSection(string lName) { return (lName == "appSettings" ? m_Web : m_Test).GetSection(lName); }
-            public void RefreshConfig(string lName) { }
-            public bool SupportsUserConfig { get { return false; } }
         }
     }
 
