@@ -9,7 +9,8 @@
 //   with status 00;
 // - every item gets a new MagTranID and transaction id, an auth code derived from them, and a card id
 //   and token derived from the card data (Track2, or the EMV data);
-// - EMV answers carry issuer authentication data 8A023030 (approved) or 8A023035 (declined);
+// - EMV answers carry issuer authentication data as a tag-91 value holds it: an 8-byte cryptogram
+//   computed from the transaction, then the 2-byte response code 3030 (approved) or 3035 (declined);
 // - ProcessReferenceID looks up the approved transaction it issued by MagTranID or transaction id,
 //   ProcessToken the token it issued; an unknown one is declined (status 05);
 // - DecryptAndForward reads the payload that DecryptForwardHelper filled from 001's templates
@@ -139,6 +140,22 @@ namespace GatewayStandIn
             {
                 return BitConverter.ToString(lpSHA1.ComputeHash(Encoding.UTF8.GetBytes(lpText ?? ""))).Replace("-", "");
             }
+        }
+
+        /// <summary>The value of tag 91 for an EMV answer: an 8-byte cryptogram from the transaction, then
+        /// the response code (3030 approved, 3035 declined). The cryptogram's first byte is a one-byte
+        /// tag and its second a length past the end, so the value never reads as a TLV list.</summary>
+        public static string IssuerAuthenticationData(Result lpResult)
+        {
+            string lpHash = Hash(lpResult.MagTranID + lpResult.TransactionID);
+            byte[] lpCryptogram = new byte[8];
+            for (int i = 0; i < 8; i++)
+            {
+                lpCryptogram[i] = Convert.ToByte(lpHash.Substring(i * 2, 2), 16);
+            }
+            lpCryptogram[0] &= 0xFE;
+            lpCryptogram[1] |= 0x40;
+            return BitConverter.ToString(lpCryptogram).Replace("-", "") + (lpResult.Approved ? "3030" : "3035");
         }
 
         /// <summary>A sale with card data: card id and token come from the card data.</summary>
@@ -276,7 +293,7 @@ namespace GatewayStandIn
                 }
                 Result lpResult = m_Ledger.Sale(lpRequest.EMVSREDInput.EMVSREDData, lpRequest.TransactionInput.Amount);
                 MPPG.TransactionOutput lpOutput = Output(lpResult);
-                lpOutput.IssuerAuthenticationData = lpResult.Approved ? "8A023030" : "8A023035";
+                lpOutput.IssuerAuthenticationData = Ledger.IssuerAuthenticationData(lpResult);
                 return new MPPG.ProcessEMVSREDResponse
                 {
                     CustomerTransactionID = lpRequest.CustomerTransactionID,
@@ -384,7 +401,7 @@ namespace GatewayStandIn
                 new XElement("Amount", lpResult.Amount.HasValue ? lpResult.Amount.Value.ToString("0.00", CultureInfo.InvariantCulture) : ""));
             if (lpEMV)
             {
-                lpReply.Add(new XElement("IssuerAuthenticationData", lpResult.Approved ? "8A023030" : "8A023035"));
+                lpReply.Add(new XElement("IssuerAuthenticationData", Ledger.IssuerAuthenticationData(lpResult)));
             }
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + lpReply.ToString(SaveOptions.DisableFormatting);
         }
