@@ -2198,6 +2198,8 @@ namespace MAGNEFLEX.Core
                         if (lpRequest[Loop].DeviceType == MAGNEFLEXCommon.MTDeviceType.eDynamo)
                         {
                             lpProcessManualCardResponse[Loop].MAGNEFLEXFaultException = new MAGNEFLEXCommon.MAGNEFLEXFaultException(null,null,Convert.ToString(102), "Function is not supported on this device", null);
+                            lpRequestManualCardResponse[Loop].MAGNEFLEXFaultException = lpProcessManualCardResponse[Loop].MAGNEFLEXFaultException;
+                            NoDevice = true;
                         }
                         else if (lpRequest[Loop].DeviceType == MAGNEFLEXCommon.MTDeviceType.PPSCRA)
                         {
@@ -2215,8 +2217,8 @@ namespace MAGNEFLEX.Core
 
                             }
                         }
-                        // DeviceOpen carries over between slots, so an eDynamo slot after an
-                        // opened PPSCRA slot still enters this block, but it sends no request.
+                        // DeviceOpen carries over between slots; eDynamo slots, like slots with
+                        // no device, skip this block (NoDevice) and keep their 102.
                         if (DeviceOpen == true && NoDevice == false)
                         {
                             m_MAGNEFLEXCommon.debugMessage(": BLL:ProcessManualCard:Device Opened");
