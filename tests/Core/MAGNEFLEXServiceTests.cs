@@ -6,6 +6,7 @@ using Xunit;
 
 namespace MAGNEFLEX.Tests.MAGNEFLEXCore
 {
+    [Collection("Service")]
     public class MAGNEFLEXServiceTests
     {
         public static IEnumerable<object[]> RejectedRequests()

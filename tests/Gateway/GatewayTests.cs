@@ -34,26 +34,23 @@ namespace MAGNEFLEX.Tests.Gateway
         }
     }
 
-    [Collection("Gateway")]
-    public class GatewayTests : IClassFixture<GatewayStandInFixture>
+    [Collection("Service")]
+    public class GatewayTests
     {
         readonly GatewayStandInFixture m_Fixture;
+        readonly string m_PinPad;
 
-        public GatewayTests(GatewayStandInFixture lFixture)
+        public GatewayTests(GatewayStandInFixture lFixture, Device.PinPadFixture lPinPad)
         {
             m_Fixture = lFixture;
+            m_PinPad = lPinPad.Address;
         }
 
-        // A token the gateway issued: a swipe sent to it through the project's own client.
-        static string IssueToken()
+        // A token the gateway issued to an earlier job: a swipe on the PIN pad stand-in through the service.
+        string IssueToken()
         {
-            var lSwipe = new Core.MPPGV3WS.ProcessCardSwipeRequest
-            {
-                Authentication = new Core.MPPGV3WS.Authentication { CustomerCode = ConfigurationManager.AppSettings["MPPG_CustomerCode"], Username = ConfigurationManager.AppSettings["MPPG_UserName"], Password = ConfigurationManager.AppSettings["MPPG_Password"] },
-                CardSwipeInput = new Core.MPPGV3WS.CardSwipeInput { EncryptedCardSwipe = new Core.MPPGV3WS.EncryptedCardSwipe { Track2 = "4111111111111111=2812" } },
-                TransactionInput = new Core.MPPGV3WS.TransactionInput { TransactionType = Core.MPPGV3WS.TransactionType.SALE, Amount = 1.00m },
-            };
-            return new Core.MPPGV3WS.MPPGv3ServiceClient().ProcessCardSwipe(new[] { lSwipe })[0].TransactionOutput.Token;
+            var lSwipe = new Core.ProcessCardSwipeRequest { DeviceID = m_PinPad, DeviceType = Core.MAGNEFLEXCommon.MTDeviceType.PPSCRA, CardSwipeInput = new Core.CardSwipeInput(), TransactionInput = new Core.TransactionInput { TransactionType = Core.TransactionType.SALE, Amount = 1.00m } };
+            return new Core.MAGNEFLEXService().ProcessCardSwipe(new[] { lSwipe })[0].TransactionOutput.Token;
         }
 
         static Core.ProcessTokenRequest TokenSale(string lToken)
