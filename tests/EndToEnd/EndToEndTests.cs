@@ -41,7 +41,7 @@ namespace MAGNEFLEX.Tests.EndToEnd
         }
 
         /// <summary>Calls a service built while ActivePaymentService names lpGateway, then restores it.</summary>
-        public static T Through<T>(string lpGateway, Func<MAGNEFLEXService, T> lpCall)
+        static T Through<T>(string lpGateway, Func<MAGNEFLEXService, T> lpCall)
         {
             string lpActive = ConfigurationManager.AppSettings["ActivePaymentService"];
             ConfigurationManager.AppSettings["ActivePaymentService"] = lpGateway;
