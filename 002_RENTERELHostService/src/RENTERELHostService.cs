@@ -44,6 +44,9 @@ namespace RENTEREL.Host.Service
             // This must run before the server is created in OnStart, or the controller's
             // EnableCors attribute has no effect.
             m_Config.EnableCors();
+            // Each pending receive holds a thread-pool thread under Mono; the default (100 per CPU)
+            // starves the pool that the device and gateway calls need.
+            m_Config.MaxConcurrentRequests = 8;
             // Webapi
             m_Config.Routes.MapHttpRoute("API Default", "api/{controller}/{action}/{id}", new { id = RouteParameter.Optional });
         }

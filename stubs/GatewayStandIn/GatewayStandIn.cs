@@ -9,10 +9,11 @@
 //   with status 00;
 // - every item gets a new MagTranID and transaction id, an auth code derived from them, and a card id
 //   and token derived from the card data (Track2, or the EMV data);
-// - EMV answers carry issuer authentication data as a tag-91 value holds it: an 8-byte cryptogram
+// - EMV answers carry issuer authentication data in the form of a tag-91 value: an 8-byte cryptogram
 //   computed from the transaction, then the 2-byte response code 3030 (approved) or 3035 (declined);
 // - ProcessReferenceID looks up the approved transaction it issued by MagTranID or transaction id,
-//   ProcessToken the token it issued; an unknown one is declined (status 05);
+//   ProcessToken the token it issued; an unknown one is declined (status 05), and so is a sale
+//   without card data;
 // - DecryptAndForward reads the payload that DecryptForwardHelper filled from 001's templates
 //   (DecryptAndForward/*.xml: Amount in minor units, ReferenceTransactionID for follow-ups) and answers
 //   <Response><Status/><Message/><TransactionID/><AuthCode/><Amount/>[<IssuerAuthenticationData/>]</Response>,
@@ -161,6 +162,10 @@ namespace GatewayStandIn
         /// <summary>A sale with card data: card id and token come from the card data.</summary>
         public Result Sale(string lpCardData, decimal? lpAmount)
         {
+            if (String.IsNullOrEmpty(lpCardData))
+            {
+                return Decline(lpAmount, "DECLINED: no card data");
+            }
             string lpCardID = Hash(lpCardData).Substring(0, 16);
             return Decide(lpAmount, lpCardID, "TKN" + Hash("token:" + lpCardData).Substring(0, 16));
         }
