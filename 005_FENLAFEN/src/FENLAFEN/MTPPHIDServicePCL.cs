@@ -111,6 +111,8 @@ namespace FENLAFEN {
             }
             else
             {
+                MTDeviceList = new List<MTDeviceInformation>();
+
                 if (deviceListEventHandler != null)
                 {
                     deviceListEventHandler.Invoke(MTConnectionType.HID, new List<MTDeviceInformation>());
@@ -121,8 +123,8 @@ namespace FENLAFEN {
         /// <summary>
         /// Answers report-0x1A commands locally, but only for a product whose name contains "IPAD".
         /// command[0] 0x01 returns {0x01, 0, 0x1A}. command[0] 0x00 returns the TABLE entry for
-        /// command[2], with byte 1 set to command[2]. True means the response was delivered; false
-        /// means sendData passes the command on to the device.
+        /// command[2], with byte 1 set to command[2]. True means the response is delivered here
+        /// (within the wait or after it); false means sendData passes the command on to the device.
         /// </summary>
         bool simulateReport1A(byte[] command)
         {
@@ -168,14 +170,11 @@ namespace FENLAFEN {
                         tcs.SetResult(0);
                     });
 
-                    // Waits at most 1000 ms. On timeout it returns false, so the command is then
-                    // sent to the device.
+                    // Waits at most 1000 ms. The task delivers the response even after a timeout,
+                    // so the command is not sent to the device either way.
                     tcs.Task.Wait(1000);
 
-                    if (tcs.Task.IsCompleted)
-                        return true;
-                    else
-                        return false;
+                    return true;
                 }
             }
             catch {
@@ -205,6 +204,12 @@ namespace FENLAFEN {
             m_state = MTServiceState.SERVICE_DISCONNECTED;
 
             try {
+                // A device left from an earlier connect is released before it is replaced.
+                if (m_hidDevice != null)
+                {
+                    m_hidDevice.Close();
+                }
+
                 m_hidDevice = new FENLAFEN.WindowsHID.MTPPHIDDevice ();
 
                 m_hidDevice.FeatureReportReceived += OnFeatureReportReceived;

@@ -116,9 +116,8 @@ namespace FENLAFEN
 
         public override void sendData(byte[] data)
         {            
-            // Written as is with no SLIP framing, although incoming data is still decoded by
-            // InFilter.
-            comDevice.Send(data);            
+            // SLIP-framed by OutFilter, as incoming data is decoded by InFilter.
+            comDevice.Send(OutFilter.Convert(data));            
         }
         
         public override void setAddress(string address)

@@ -34,6 +34,9 @@ namespace FENLAFEN
             }
             catch (Exception)
             {
+                ComPort.DataReceived -= COM_DataReceived;
+                ComPort.Close();
+
                 if (OnError != null)
                 {
                     OnError(this, null);
@@ -75,9 +78,8 @@ namespace FENLAFEN
         /// </summary>
         private void COM_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
-            string rawData = ComPort.ReadExisting();
-            byte[] readBytes = new byte[rawData.Length];
-            readBytes = Encoding.ASCII.GetBytes(rawData);
+            byte[] readBytes = new byte[ComPort.BytesToRead];
+            Array.Resize(ref readBytes, ComPort.Read(readBytes, 0, readBytes.Length));
 
             if (OnDataReceived != null)
             {

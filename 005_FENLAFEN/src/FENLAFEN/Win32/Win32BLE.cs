@@ -98,7 +98,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern UInt32 BluetoothGATTGetServices(
             IntPtr lpDevice, UInt16 nServicesBufferCount,
-            ref BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
+            [Out] BthLeGattService[] lpServicesBuffer, ref UInt16 nServicesBufferActual, UInt32 nFlags);
 
         /// <summary>
         /// Returns a list of characteristics for a Bluetooth LE service.
@@ -723,7 +723,7 @@ namespace FENLAFEN.Win32
         /// <param name="nEventType">Defines various registrable types of a BthLe event.</param>
         /// <param name="lpEventOutParameter">EventOutParameter of event information object.</param>
         /// <param name="lpContext">Context information.</param>
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         internal delegate void BthLeGattEventCallback(
             BthLeGattEventType nEventType, IntPtr lpEventOutParameter, IntPtr lpContext);
 
@@ -754,22 +754,22 @@ namespace FENLAFEN.Win32
         /// <summary>
         /// Information about a service of a Bluetooth LE device.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential)]
         internal struct BthLeGattService
         {
             /// <summary>
-            /// The service structure is passed by value to the characteristic enumeration
-            /// functions, so its size has to match what they expect. Here the handle field is
-            /// pointer-sized.
+            /// The service structure is handed to the characteristic enumeration functions and
+            /// read from the service array, so its layout has to match the native one: a 16-bit
+            /// handle with natural alignment, 24 bytes in all.
             /// </summary>
             public BthLeUuid ServiceUuid;
-            public IntPtr AttributeHandle;
+            public UInt16 AttributeHandle;
         }
 
         /// <summary>
         /// Bluetooth LE UUID
         /// </summary>
-        [StructLayout(LayoutKind.Explicit, Pack = 1)]
+        [StructLayout(LayoutKind.Explicit)]
         internal struct BthLeUuid
         {
             /// <summary>

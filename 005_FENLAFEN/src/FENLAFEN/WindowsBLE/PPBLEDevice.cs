@@ -24,6 +24,7 @@ namespace FENLAFEN.WindowsBLE
         private string m_devicePath;
         private string m_deviceID;
         private bool m_closing = false;
+        private readonly object m_closeLock = new object();
         /// <summary>
         /// Attribute handle of the notify-length characteristic; GattEventCallback forwards only
         /// events whose changed handle equals this value.
@@ -435,9 +436,8 @@ namespace FENLAFEN.WindowsBLE
         }
 
         /// <summary>
-        /// Registers GattEventCallback for value changes on the given characteristic. A failed call
-        /// still returns true when the last Win32 error is above zero; in that case m_hGattEvent
-        /// stays zero and no event handle is unregistered later.
+        /// Registers GattEventCallback for value changes on the given characteristic; a failed call
+        /// returns false and leaves m_hGattEvent zero.
         /// </summary>
         protected bool RegisterGattCallback(BthLeGattCharacteristic characteristic)
         {
@@ -467,10 +467,6 @@ namespace FENLAFEN.WindowsBLE
             {
                 m_hGattEvent = hBTGATTEvent;
                 m_hNotifyLenCharacteristic = characteristic.AttributeHandle;
-                bContinue = true;
-            }
-            else if (Marshal.GetLastWin32Error() > 0)
-            {
                 bContinue = true;
             }
             return bContinue;
@@ -527,7 +523,9 @@ namespace FENLAFEN.WindowsBLE
                         bContinue = true;
                     }
                 }
+                Marshal.FreeHGlobal(dataPtr);
             }
+            Marshal.FreeHGlobal(ptrCharacteristic);
             return bContinue;
         }
 
@@ -703,10 +701,15 @@ namespace FENLAFEN.WindowsBLE
         }
 
         /// <summary>
-        /// Closes only the two handles; the event registration and the state are left to Close.
+        /// Unregisters the event and closes the two handles; the state is left to Close.
         /// </summary>
         protected virtual void Dispose(bool bDisposing)
         {
+            if (m_hGattEvent != IntPtr.Zero)
+            {
+                BluetoothGATTUnregisterEvent(m_hGattEvent, 0);
+                m_hGattEvent = IntPtr.Zero;
+            }
             if (m_hGattService != IntPtr.Zero)
             {
                 try
@@ -740,11 +743,14 @@ namespace FENLAFEN.WindowsBLE
         /// </summary>
         internal bool Close()
         {
-            if (m_closing == true)
+            lock (m_closeLock)
             {
-                return true;
+                if (m_closing == true)
+                {
+                    return true;
+                }
+                m_closing = true;
             }
-            m_closing = true;
 
             if (m_hGattEvent != IntPtr.Zero)
             {

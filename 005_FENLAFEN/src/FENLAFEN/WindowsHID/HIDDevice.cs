@@ -146,7 +146,11 @@ namespace FENLAFEN.WindowsHID
                 }
                 else
                 {
-                    throw HIDDeviceException.GenerateWithWinError("GetPreparsedData failed");
+                    // Built first so it carries GetPreparsedData's error, not CloseHandle's.
+                    HIDDeviceException exception = HIDDeviceException.GenerateWithWinError("GetPreparsedData failed");
+                    Win32Device.CloseHandle(m_hHandle);
+                    m_hHandle = IntPtr.Zero;
+                    throw exception;
                 }
             }
             else
@@ -462,7 +466,9 @@ namespace FENLAFEN.WindowsHID
 
                         lsn_pp_ldi.DevicePath = strDevicePath;
                         lsn_pp_ldi.ProductId = nPidArray[iFoundPIDIndex];
-                        IntPtr DeviceHandle = Win32Device.CreateFile(strDevicePath, 0xC0000000, 0, IntPtr.Zero, Win32Device.OPEN_EXISTING, Win32Device.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+                        // No read/write access and shared, so a pad already opened exclusively by
+                        // Open still answers the string queries.
+                        IntPtr DeviceHandle = Win32Device.CreateFile(strDevicePath, 0, (UInt32)(Win32Device.ShareModes.FileShareRead | Win32Device.ShareModes.FileShareWrite), IntPtr.Zero, Win32Device.OPEN_EXISTING, Win32Device.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
                         StringBuilder strBuild = new StringBuilder(128);
                         if (HidD_GetProductString(DeviceHandle, strBuild, 128))
                         {

@@ -35,12 +35,11 @@ namespace FENLAFEN.WindowsHID
                     if (byOperation == MTPPSCRAConstants.OPERATION_SET)
                     {
                         isSuccess = SetFeatureReport(inputdata);
-                        // After a SET, a 64-byte GET buffer whose first byte is
-                        // COMMAND_RESPONSE_ACK reads the reply. Only the GET result is returned,
-                        // so a failed SET is hidden if the GET succeeds.
+                        // After a successful SET, a 64-byte GET buffer whose first byte is
+                        // COMMAND_RESPONSE_ACK reads the reply; true only when both succeed.
                         byte[] outputBuffer = new byte[64];
                         outputBuffer[0] = MTPPSCRAConstants.COMMAND_RESPONSE_ACK;
-                        isSuccess = GetFeatureReport(outputBuffer);
+                        isSuccess = isSuccess && GetFeatureReport(outputBuffer);
                     }
                     else if (byOperation == MTPPSCRAConstants.OPERATION_GET)
                     {
@@ -124,9 +123,8 @@ namespace FENLAFEN.WindowsHID
             if (InputReportReceived != null)
             {
                 // Raised on a separate task so a slow subscriber does not hold up the read loop.
-                // The null check and the call read the event separately, so it can become null in
-                // between.
-                Task.Run(() => { this.InputReportReceived(data); });
+                // The task reads the event again and skips the call if it has become null since.
+                Task.Run(() => { this.InputReportReceived?.Invoke(data); });
             }
         }
 
