@@ -213,8 +213,9 @@ namespace RENTEREL.Processor
 
         /// <summary>
         /// Rebuilds the tree using local names only, so every element namespace is dropped. A leaf
-        /// keeps its text and attributes. An element with children keeps only the rebuilt child
-        /// elements, so its attributes and any text mixed between children are lost.
+        /// keeps its text and its attributes other than namespace declarations. An element with
+        /// children keeps only the rebuilt child elements, so its attributes and any text mixed
+        /// between children are lost.
         /// </summary>
         private XElement RemoveAllNamespaces(XElement xmlDocument)
         {
@@ -222,7 +223,7 @@ namespace RENTEREL.Processor
             {
                 XElement xElement = new XElement(xmlDocument.Name.LocalName);
                 xElement.Value = xmlDocument.Value;
-                foreach (XAttribute attribute in xmlDocument.Attributes().ToList())
+                foreach (XAttribute attribute in xmlDocument.Attributes().Where(a => !a.IsNamespaceDeclaration).ToList())
                     xElement.Add(attribute);
                 return xElement;
             }
