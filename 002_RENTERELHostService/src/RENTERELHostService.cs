@@ -78,12 +78,13 @@ namespace RENTEREL.Host.Service
             {
                 this.EventLog.WriteEntry(" ** Base Addess:" + this.m_BaseProtocol + "://" + this.m_BaseAddress);
                 this.m_Server = new HttpSelfHostServer(this.m_Config);
-                this.m_Server.OpenAsync();
+                this.m_Server.OpenAsync().Wait();
                 this.EventLog.WriteEntry("Service Started At:" + this.m_BaseProtocol + "://" + this.m_BaseAddress, EventLogEntryType.Information);
             }
             catch (Exception exc)
             {
                 this.EventLog.WriteEntry("Error:" + exc.Message, EventLogEntryType.Error);
+                throw;
             }
         }
 

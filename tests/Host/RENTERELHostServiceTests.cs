@@ -41,5 +41,21 @@ namespace MAGNEFLEX.Tests.Host
                 Assert.Equal("content-type", lResponse.Headers.GetValues("Access-Control-Allow-Headers").Single());
             }
         }
+
+        [Fact]
+        public void StartFailsWhenItsPortIsTaken()
+        {
+            var lListener = new System.Net.Sockets.TcpListener(IPAddress.Any, 9000);
+            lListener.Start();
+            try
+            {
+                var lOnStart = typeof(RENTERELHostService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Throws<TargetInvocationException>(() => lOnStart.Invoke(new RENTERELHostService(), new object[] { new string[0] }));
+            }
+            finally
+            {
+                lListener.Stop();
+            }
+        }
     }
 }
