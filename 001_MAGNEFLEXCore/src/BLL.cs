@@ -361,7 +361,7 @@ namespace MAGNEFLEX.Core
                                 }
                                 m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerAuthenticationData:IssuerAuthenticationData:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerAuthenticationData));
                             }
-                            catch (Exception) { }
+                            catch (Exception) { lpLocalIssuerAuthenticationData = lpLocalIssuerAuthenticationData2; }
                         }
                         else
                         {
@@ -393,7 +393,7 @@ namespace MAGNEFLEX.Core
                                 }                                
                                 m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerAuthenticationData:IssuerAuthenticationData:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerAuthenticationData));
                             }
-                            catch (Exception) { }
+                            catch (Exception) { lpLocalIssuerAuthenticationData = lpLocalIssuerAuthenticationData2; }
                         }
                     }
                     else
@@ -1365,6 +1365,7 @@ namespace MAGNEFLEX.Core
                         m_MTSCRAHelper.clearAllData();
                         m_MTSCRAHelper.openDevice(lpRequest[Loop].ConnectionType, lpRequest[Loop].DeviceID);
                         DeviceOpen = m_MTSCRAHelper.isDeviceOpened();
+                        DeviceError = false;
 
                         if (m_MTSCRAHelper.isDeviceOEM() == true)
                         {
@@ -2272,7 +2273,8 @@ namespace MAGNEFLEX.Core
                                 m_MTPPSCRAHelper.closeDevice(true);
                                 m_MTSCRAHelper.clearAllData();
                                 m_MTSCRAHelper.closeDevice(false);
-                                lpProcessManualCardResponse[Loop].MAGNEFLEXFaultException = new MAGNEFLEXCommon.MAGNEFLEXFaultException(null,null,Convert.ToString(101), ex.Message, null);
+                                lpProcessManualCardResponse[Loop].MAGNEFLEXFaultException = ex;
+                                lpRequestManualCardResponse[Loop].MAGNEFLEXFaultException = ex;
                             }
                             catch (Exception ex)
                             {

@@ -1162,11 +1162,7 @@ namespace MAGNEFLEX.Core
                     Newtonsoft.Json.Linq.JToken _jsonToken = _jsonProcessorResponse.SelectToken(_strKey);
                     if (_jsonToken != null)
                     {
-                        // The status is stored wrapped in brackets and appended, e.g. "" + "[00]"
-                        // -> "[00]". The listed-values comparison below runs against that wrapped
-                        // text, while the other two branches first reset the status to the bare
-                        // token.
-                        _result.TransactionOutput.TransactionStatus += "[" + _jsonToken.ToString() + "]";
+                        _result.TransactionOutput.TransactionStatus = _jsonToken.ToString();
 
                         m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponseJSON:: TRANSACTIONSTATUS=" + _result.TransactionOutput.TransactionStatus + "\n");
                         string _fieldSeparator = GetFieldMapping(null, null, "TRANSACTIONSTATUS_FIELD_SEPARATOR", lpFunctionType, lpTransactionType);
@@ -1236,11 +1232,11 @@ namespace MAGNEFLEX.Core
         }
         /// <summary>
         /// Chooses the XML or JSON mapper from the processor API setting. For any other API value
-        /// it returns null, not lpResponse.
+        /// it returns lpResponse unchanged.
         /// </summary>
         ProcessCardSwipeResponse ProcessCardSwipeResponse(MAGNEFLEXFunctionType lpFunctionType, MAGNEFLEX.Core.TransactionType lpTransactionType, ProcessCardSwipeResponse lpResponse, string lpProcessorResponse)
         {
-            ProcessCardSwipeResponse _result = null;
+            ProcessCardSwipeResponse _result = lpResponse;
 
             m_MAGNEFLEXCommon.debugMessage("+ ProcessCardSwipeResponse\n");
             m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:+ Response\n");
@@ -1375,7 +1371,7 @@ namespace MAGNEFLEX.Core
                     Newtonsoft.Json.Linq.JToken _jsonToken = _jsonProcessorResponse.SelectToken(_strKey);
                     if (_jsonToken != null)
                     {
-                        _result.TransactionOutput.TransactionStatus += "[" + _jsonToken.ToString() + "]";
+                        _result.TransactionOutput.TransactionStatus = _jsonToken.ToString();
 
                         m_MAGNEFLEXCommon.debugMessage(": ProcessManualCardResponseJSON:: TRANSACTIONSTATUS=" + _result.TransactionOutput.TransactionStatus + "\n");
                         string _fieldSeparator = GetFieldMapping(null, null, "TRANSACTIONSTATUS_FIELD_SEPARATOR", lpFunctionType, lpTransactionType);
@@ -1782,8 +1778,8 @@ namespace MAGNEFLEX.Core
             return _result;
         }
         /// <summary>
-        /// Chooses the reference-ID mapper. Both API values go to the XML mapper, so a reference-ID
-        /// reply is always parsed as XML.
+        /// Chooses the reference-ID mapper by processor API. For an unrecognized API it returns
+        /// lpResponse unchanged.
         /// </summary>
         ProcessReferenceIDResponse ProcessReferenceIDResponse(MAGNEFLEXFunctionType lpFunctionType, MAGNEFLEX.Core.TransactionType lpTransactionType, ProcessReferenceIDResponse lpResponse, string lpProcessorResponse)
         {
@@ -1801,7 +1797,7 @@ namespace MAGNEFLEX.Core
                 }
                 else if (_TempKey.Equals("JSON"))
                 {
-                    _response = ProcessReferenceIDResponseXML(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
+                    _response = ProcessReferenceIDResponseJSON(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
             }
             catch (System.Exception _ex)
@@ -1882,7 +1878,7 @@ namespace MAGNEFLEX.Core
                     Newtonsoft.Json.Linq.JToken _jsonToken = _jsonProcessorResponse.SelectToken(_strKey);
                     if (_jsonToken != null)
                     {
-                        _result.TransactionOutput.TransactionStatus += "[" + _jsonToken.ToString() + "]";
+                        _result.TransactionOutput.TransactionStatus = _jsonToken.ToString();
 
                         m_MAGNEFLEXCommon.debugMessage(": ProcessReferenceIDResponseJSON:: TRANSACTIONSTATUS=" + _result.TransactionOutput.TransactionStatus + "\n");
                         string _fieldSeparator = GetFieldMapping(null, null, "TRANSACTIONSTATUS_FIELD_SEPARATOR", lpFunctionType, lpTransactionType);
@@ -2197,9 +2193,8 @@ namespace MAGNEFLEX.Core
             return _result;
         }
         /// <summary>
-        /// Chooses the EMV mapper. Both API values go to the XML mapper, so EMV replies are always
-        /// parsed as XML, and the fallback indicator and card type are passed through for key
-        /// selection.
+        /// Chooses the EMV mapper by processor API, passing the fallback indicator and card type
+        /// through for key selection.
         /// </summary>
         ProcessEMVSREDResponse ProcessEMVSREDResponse(string lpFallbackIndicator, string lpCardType, MAGNEFLEXFunctionType lpFunctionType, TransactionType lpTransactionType, ProcessEMVSREDResponse lpResponse, string lpProcessorResponse)
         {
@@ -2220,7 +2215,7 @@ namespace MAGNEFLEX.Core
                 } 
                 else if (_TempKey.Equals("JSON"))
                 {
-                    _response = ProcessEMVSREDResponseXML(lpFallbackIndicator, lpCardType, lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
+                    _response = ProcessEMVSREDResponseJSON(lpFallbackIndicator, lpCardType, lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
             }
             catch (System.Exception _ex)
@@ -2401,7 +2396,7 @@ namespace MAGNEFLEX.Core
                     Newtonsoft.Json.Linq.JToken _jsonToken = _jsonProcessorResponse.SelectToken(_strKey);
                     if (_jsonToken != null)
                     {
-                        _result.TransactionOutput.TransactionStatus += "[" + _jsonToken.ToString() + "]";
+                        _result.TransactionOutput.TransactionStatus = _jsonToken.ToString();
 
                         m_MAGNEFLEXCommon.debugMessage(": ProcessEMVSREDResponseJSON:: TRANSACTIONSTATUS=" + _result.TransactionOutput.TransactionStatus + "\n");
                         string _fieldSeparator = GetFieldMapping(null, null, "TRANSACTIONSTATUS_FIELD_SEPARATOR", lpFunctionType, lpTransactionType);
@@ -2930,10 +2925,9 @@ namespace MAGNEFLEX.Core
                 }
 
                 // Amount.Value throws if Amount is null, and that is reported as a template error.
-                // Removing the point keeps the decimal's scale: 12.50m -> "12.50" -> "1250", but
-                // 12.5m -> "125", so callers must pass amounts with the scale the processor
-                // expects.
-                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("G").Replace(".", ""));
+                // The amount goes in minor units, two decimals without the point: 12.5m ->
+                // "12.50" -> "1250".
+                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", ""));
 
                 if (lpRequest.TransactionInput.ReferenceAuthCode != null)
                 {
@@ -2974,7 +2968,7 @@ namespace MAGNEFLEX.Core
                     return _strTemplate;
                 }
 
-                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("G").Replace(".", ""));
+                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", ""));
 
                 if (lpRequest.TransactionInput.TransactionType == TransactionType.REJECT)
                 {
@@ -3136,7 +3130,7 @@ namespace MAGNEFLEX.Core
                 }
 
 
-                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("G").Replace(".", ""));
+                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", ""));
 
                 if (lpRequest.CardSwipeInput.ZIP != null)
                 {
@@ -3178,7 +3172,7 @@ namespace MAGNEFLEX.Core
                 }
 
 
-                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("G").Replace(".", ""));
+                _strTemplate = _strTemplate.Replace("{Amount}", lpRequest.TransactionInput.Amount.Value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Replace(".", ""));
 
                 if (lpRequest.ManualCardInput.ZIP != null)
                 {
@@ -3377,20 +3371,18 @@ namespace MAGNEFLEX.Core
                     {
                         if (_CDATAHTMLDecode.ToUpper().Equals("TRUE"))
                         {
-                            m_MAGNEFLEXCommon.debugMessage("- DecryptAndForwardHelper:ProcessEMVSRED: PayLoad Decoded\n");
-                            _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSEMVSRED, lpRequest.TransactionInput.TransactionType, _response, System.Web.HttpUtility.HtmlDecode(_DANDFResult.PayloadResponse));
+                            m_MAGNEFLEXCommon.debugMessage("- DecryptAndForwardHelper:ProcessReferenceID: PayLoad Decoded\n");
+                            _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSREFERENCEID, lpRequest.TransactionInput.TransactionType, _response, System.Web.HttpUtility.HtmlDecode(_DANDFResult.PayloadResponse));
                         }
                         else
                         {
-                            _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSEMVSRED, lpRequest.TransactionInput.TransactionType, _response, _DANDFResult.PayloadResponse);
+                            _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSREFERENCEID, lpRequest.TransactionInput.TransactionType, _response, _DANDFResult.PayloadResponse);
                         }
                     }
                     else
                     {
-                        _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSEMVSRED, lpRequest.TransactionInput.TransactionType, _response, System.Web.HttpUtility.HtmlDecode(_DANDFResult.PayloadResponse));
+                        _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSREFERENCEID, lpRequest.TransactionInput.TransactionType, _response, System.Web.HttpUtility.HtmlDecode(_DANDFResult.PayloadResponse));
                     }
-
-                    _response = this.ProcessReferenceIDResponse(MAGNEFLEXFunctionType.PROCESSEMVSRED, lpRequest.TransactionInput.TransactionType, _response, _DANDFResult.PayloadResponse);
                 }
             }
             catch (FaultException<MAGNEFLEXException> _MAGNEFLEXEx)
@@ -3787,7 +3779,7 @@ namespace MAGNEFLEX.Core
                 _DANDFRequest.PayloadInfo = new DecryptAndForwardV2WS.PayloadInfo();
                 _DANDFRequest.PayloadInfo.Uri = LoadProcessorURL(null, null, MAGNEFLEXFunctionType.PROCESSMANUALCARD, lpRequest.TransactionInput.TransactionType);
                 _DANDFRequest.PayloadInfo.Payload = _TransactionString;
-                _DANDFRequest.PayloadInfo.Headers = ProcessCustomHeaders(null, null, lpRequest.TransactionInput.TransactionType, MAGNEFLEXFunctionType.PROCESSREFERENCEID);
+                _DANDFRequest.PayloadInfo.Headers = ProcessCustomHeaders(null, null, lpRequest.TransactionInput.TransactionType, MAGNEFLEXFunctionType.PROCESSMANUALCARD);
 
                 _DANDFRequest.EncryptedCardSwipe = new DecryptAndForwardV2WS.EncryptedCardSwipe();
                 _DANDFRequest.EncryptedCardSwipe.Track1 = lpManualCardResponse.TransactionOutput.ManualCardOutput.Track1;

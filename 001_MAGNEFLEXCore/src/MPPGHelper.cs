@@ -683,16 +683,16 @@ namespace MAGNEFLEX.Core
                     }
 
                     lrRequest[i].CustomerTransactionID = lsCustomerTransactionID;
-                    // The input object is replaced here, so the details set above before the
-                    // credentials step are overwritten by the raw caller details below, with their
-                    // braces not stripped.
+                    // The input object is replaced here, so the caller's details are stripped of
+                    // their braces again below.
                     lrRequest[i].TransactionInput = new MAGNEFLEX.Core.MPPGV3WS.ReferenceIDTransactionInput();
                     lrRequest[i].TransactionInput.Amount = lpRequest[i].TransactionInput.Amount;
                     lrRequest[i].TransactionInput.ProcessorName = lpRequest[i].TransactionInput.ProcessorName;
                     lrRequest[i].TransactionInput.TransactionType = GetMPPGTransactionType(lpRequest[i].TransactionInput.TransactionType);
                     lrRequest[i].TransactionInput.ReferenceTransactionID = lpRequest[i].TransactionInput.ReferenceTransactionID;
                     lrRequest[i].TransactionInput.ReferenceAuthCode = lpRequest[i].TransactionInput.ReferenceAuthCode;
-                    lrRequest[i].TransactionInput.TransactionInputDetails = lpRequest[i].TransactionInput.TransactionInputDetails;
+                    if (lpRequest[i].TransactionInput.TransactionInputDetails != null)
+                        lrRequest[i].TransactionInput.TransactionInputDetails = UpdateTarnsactionDetailsMPPG(lpRequest[i].TransactionInput.TransactionInputDetails);
                 }
 
                 lrResponse = m_MPPGClient.ProcessReferenceID(lrRequest);
@@ -725,6 +725,7 @@ namespace MAGNEFLEX.Core
                                 lrOut[i].TransactionOutput.TransactionStatus = lrResponse[i].TransactionOutput.TransactionStatus;
                                 lrOut[i].TransactionOutput.IsTransactionApproved = lrResponse[i].TransactionOutput.IsTransactionApproved;
                                 lrOut[i].TransactionOutput.AuthCode = lrResponse[i].TransactionOutput.AuthCode;
+                                lrOut[i].TransactionOutput.AuthorizedAmount = lrResponse[i].TransactionOutput.AuthorizedAmount;
                                 lrOut[i].TransactionOutput.TransactionOutputDetails = lrResponse[i].TransactionOutput.TransactionOutputDetails;
                                 lrOut[i].TransactionOutput.Token = lrResponse[i].TransactionOutput.Token;
                             }
@@ -873,14 +874,15 @@ namespace MAGNEFLEX.Core
 
 
                     lrRequest[i].CustomerTransactionID = lsCustomerTransactionID;
-                    // As in ProcessReferenceID, this new input object discards the brace-stripped
-                    // details, and the raw caller details are assigned instead.
+                    // As in ProcessReferenceID, this new input object gets the brace-stripped
+                    // details again.
                     lrRequest[i].TransactionInput = new MAGNEFLEX.Core.MPPGV3WS.TransactionInput();
                     lrRequest[i].TransactionInput.Amount = lpRequest[i].TransactionInput.Amount;
                     lrRequest[i].TransactionInput.ProcessorName = lpRequest[i].TransactionInput.ProcessorName;
                     lrRequest[i].TransactionInput.TransactionType = GetMPPGTransactionType(lpRequest[i].TransactionInput.TransactionType);
                     lrRequest[i].Token = lpRequest[i].Token;
-                    lrRequest[i].TransactionInput.TransactionInputDetails = lpRequest[i].TransactionInput.TransactionInputDetails;
+                    if (lpRequest[i].TransactionInput.TransactionInputDetails != null)
+                        lrRequest[i].TransactionInput.TransactionInputDetails = UpdateTarnsactionDetailsMPPG(lpRequest[i].TransactionInput.TransactionInputDetails);
 
                 }
 
@@ -914,6 +916,7 @@ namespace MAGNEFLEX.Core
                                 lrOut[i].TransactionOutput.TransactionStatus = lrResponse[i].TransactionOutput.TransactionStatus;
                                 lrOut[i].TransactionOutput.IsTransactionApproved = lrResponse[i].TransactionOutput.IsTransactionApproved;
                                 lrOut[i].TransactionOutput.AuthCode = lrResponse[i].TransactionOutput.AuthCode;
+                                lrOut[i].TransactionOutput.AuthorizedAmount = lrResponse[i].TransactionOutput.AuthorizedAmount;
                                 lrOut[i].TransactionOutput.Token = lrResponse[i].TransactionOutput.Token;
                                 lrOut[i].TransactionOutput.TransactionOutputDetails = lrResponse[i].TransactionOutput.TransactionOutputDetails;
                             }

@@ -50,6 +50,7 @@ namespace MAGNEFLEX.Core
                             if (m_MTEMVTLVParser.getValueForTag("8A") != null)
                             {
                                 isAppend71 = false;
+                                isAppend91 = false;
                             }
                         }
                     }
@@ -318,9 +319,7 @@ namespace MAGNEFLEX.Core
                 index += snLen;
 
                 command[++index] = 0xFA;
-                // Convert.ToByte throws an OverflowException for data over 255 bytes, so larger
-                // EMV records are rejected here.
-                int dtLen1 = Convert.ToByte(data.Length);
+                int dtLen1 = data.Length;
                 command[++index] = 0x82;
                 command[++index] = (byte)(((dtLen1) >> 8) & 0xFF);
                 command[++index] = (byte)((dtLen1) & 0xFF);

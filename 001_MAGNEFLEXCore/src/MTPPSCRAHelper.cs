@@ -331,6 +331,8 @@ namespace MAGNEFLEX.Core
                 
                 if (lpbClearData == true)
                 {
+                    // The response keeps this swipe's card data; the helper starts a new buffer.
+                    m_CardData = new MAGNEFLEXCommon.MTPPSCRACardData();
                     clearAllData();
                 }
             }
@@ -666,6 +668,11 @@ namespace MAGNEFLEX.Core
 
 
                 }
+                else
+                {
+                    m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand:Device Open Failed");
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                }
                
             }
             catch (MAGNEFLEXCommon.MAGNEFLEXFaultException ex)
@@ -803,6 +810,11 @@ namespace MAGNEFLEX.Core
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:INVALID Request Type");
                         throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Invalid Request Type", null);
                     }
+                }
+                else
+                {
+                    m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:Device Open Failed");
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
                 }
                
             }
@@ -1054,14 +1066,14 @@ namespace MAGNEFLEX.Core
                     {
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:getMTPPSCRATransactionMessage:PPSCRA_EMV_TRANSACTION_MESSAGE_MSR_SELECT_CREDIT");
 
-                        return "Debit Selected ";
+                        return "Credit Selected ";
                     }
 
                 case MAGNEFLEXCommon.EMVTransactionStatus.MSR_SELECT_DEBIT:
                     {
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:getMTPPSCRATransactionMessage:PPSCRA_EMV_TRANSACTION_MESSAGE_MSR_SELECT_DEBIT");
 
-                        return "Credit Selected ";
+                        return "Debit Selected ";
                     }
 
                 case MAGNEFLEXCommon.EMVTransactionStatus.MSR_SELECT_CREDIT_DEBIT_TIMEOUT:

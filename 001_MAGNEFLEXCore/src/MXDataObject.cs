@@ -1039,10 +1039,9 @@ namespace MAGNEFLEX.Core
         public int Options { get; set; }
 
         /// <summary>
-        /// TransactionInputDetails has no DataMember attribute on a DataContract class, so
-        /// DataContractSerializer drops it. A value set by a caller does not reach the service
-        /// through serialization.
+        /// Transaction Details
         /// </summary>
+        [DataMember]
         public KeyValuePair<String, String>[] TransactionInputDetails { get; set; }
     }
 

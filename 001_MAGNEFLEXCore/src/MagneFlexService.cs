@@ -159,7 +159,7 @@ namespace MAGNEFLEX.Core
         {
             ProcessEMVSREDResponse[] Response;
 
-            if (ProcessEMVSREDRequest == null)
+            if (ProcessEMVSREDRequest == null || ProcessEMVSREDRequest.Length == 0)
             {
                 throw new FaultException<MAGNEFLEXException>(
                    new MAGNEFLEXException(),
@@ -230,7 +230,7 @@ namespace MAGNEFLEX.Core
         public ProcessCardSwipeResponse[] ProcessCardSwipe(ProcessCardSwipeRequest[] ProcessCardSwipeRequest)
         {
             m_MAGNEFLEXCommon.debugMessage("+ MagneFlexService:ProcessCardSwipe:");
-            if (ProcessCardSwipeRequest == null)
+            if (ProcessCardSwipeRequest == null || ProcessCardSwipeRequest.Length == 0)
             {
                 m_MAGNEFLEXCommon.debugMessage("- MagneFlexService:ProcessCardSwipe:");
                 throw new FaultException<MAGNEFLEXException>(
@@ -336,7 +336,7 @@ namespace MAGNEFLEX.Core
     {
         ProcessManualCardResponse[] Response;
 
-        if (ProcessManualCardRequest == null)
+        if (ProcessManualCardRequest == null || ProcessManualCardRequest.Length == 0)
         {
             throw new FaultException<MAGNEFLEXException>(
                new MAGNEFLEXException(),

@@ -27,12 +27,26 @@ namespace MAGNEFLEX.Tests.MAGNEFLEXCore
             Assert.Equal(lExpected, lResult);
         }
 
-        [Fact]
-        public void IssuerDataCarrying8AAnd91IsCopiedUnwrapped()
+        [Theory]
+        [InlineData("8A02303091081122334455667788", "700E8A02303091081122334455667788")]
+        [InlineData("8A023030", "70048A023030")]
+        public void IssuerDataCarrying8AIsCopiedUnwrapped(string lpIssuerData, string lpExpected)
         {
-            byte[] lResult = new MTAcquireResponseCodeManager().ConstructIssuerResponseData(1, H("8A02303091081122334455667788"), null, null);
+            byte[] lResult = new MTAcquireResponseCodeManager().ConstructIssuerResponseData(1, H(lpIssuerData), null, null);
 
-            Assert.Equal(H("700E8A02303091081122334455667788"), lResult);
+            Assert.Equal(H(lpExpected), lResult);
+        }
+
+        [Fact]
+        public void ARPCCarriesAnIssuerRecordLongerThan255Bytes()
+        {
+            byte[] lScript = Enumerable.Repeat((byte)0xA5, 127).ToArray();
+            byte[] lRecord = new MTAcquireResponseCodeManager().ConstructIssuerResponseData(0, H("1122334455667788"), lScript, lScript);
+
+            byte[] lARPC = new MTAcquireResponseCodeManager().ConstructARPCFromIssuerRespData(MAGNEFLEXCommon.MTDeviceType.PPSCRA, new byte[10], H("3132333435363738"), false, 0, H("1122334455667788"), lScript, lScript);
+
+            Assert.Equal(276, lRecord.Length);
+            Assert.Equal(H("FA820114").Concat(lRecord), lARPC.Skip(lARPC.Length - 280));
         }
     }
 }

@@ -140,5 +140,17 @@ namespace MAGNEFLEX.Tests.Device
             Assert.False(lDevice.isDeviceOpened());
             Assert.Equal(-1, lDevice.endSession(0));
         }
+
+        [Fact]
+        public void CardSwipeThatClearsTheHelpersDataKeepsTheCardItReturns()
+        {
+            var lHelper = new MAGNEFLEX.Core.MTPPSCRAHelper();
+            lHelper.openDevice(m_Address);
+
+            var lCardData = lHelper.RequestCardSwipe(new MAGNEFLEX.Core.BLL.RequestCardSwipeRequest { WaitTime = 5 }, true).TransactionOutput.CardSwipeOutput.PPSCRACardSwipeOutput.CardData;
+
+            Assert.Equal(";541333******0434=2712101?", lCardData.Card.Track2);
+            Assert.NotEmpty(lCardData.CardData);
+        }
     }
 }

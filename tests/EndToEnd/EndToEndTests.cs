@@ -84,7 +84,7 @@ namespace MAGNEFLEX.Tests.EndToEnd
         public void CardSwipeIsSentWithItsMaskedTracks()
         {
             var lPinPad = Through("MPPG", s => s.ProcessCardSwipe(new[] { Swipe(MTDeviceType.PPSCRA, 1.00m), Swipe(MTDeviceType.PPSCRA, 12.05m) }));
-            var lForwarded = Through("DecryptAndForward", s => s.ProcessCardSwipe(new[] { Swipe(MTDeviceType.PPSCRA, 2.00m) }))[0];
+            var lForwarded = Through("DecryptAndForward", s => s.ProcessCardSwipe(new[] { Swipe(MTDeviceType.PPSCRA, 2.5m) }))[0];
             var lReader = Through("MPPG", s => s.ProcessCardSwipe(new[] { Swipe(MTDeviceType.eDynamo, 3.00m) }))[0];
 
             Assert.True(lPinPad[0].TransactionOutput.IsTransactionApproved);
@@ -96,6 +96,7 @@ namespace MAGNEFLEX.Tests.EndToEnd
                 Assert.Equal(SWIPED_TRACK2, Value(lResponse.AdditionalOutputData, "Track2 Masked"));
             }
             Assert.True(lForwarded.TransactionOutput.IsTransactionApproved);
+            Assert.Equal(2.5m, lForwarded.TransactionOutput.AuthorizedAmount);
             Assert.True(lReader.TransactionOutput.IsTransactionApproved);
         }
 
@@ -131,6 +132,87 @@ namespace MAGNEFLEX.Tests.EndToEnd
                 Assert.Equal(Hex(SWIPED_TRACK2), Value(lResponse.EMVSREDOutput.AdditionalOutputData, "Track2 Masked"));
                 Assert.Equal(Hex("DOE/JANE"), Value(lResponse.EMVSREDOutput.AdditionalOutputData, "CardHolderName"));
             }
+        }
+
+        [Fact]
+        public void EMVReaderAfterASlotWithoutDeviceTypeIsRead()
+        {
+            // The PIN pad does not open (104); the slot without device type has no card to take; the non-OEM reader is read.
+            var lReader = new PinPadStandIn.StandIn("5413330089010434", "DOE/JANE", "2712", "123456789012", false);
+            try
+            {
+                var lNonOEM = EMV(MTDeviceType.eDynamo, 3.00m);
+                lNonOEM.DeviceID = "IP://127.0.0.1:" + lReader.Start(0);
+                var lPinPad = EMV(MTDeviceType.PPSCRA, 1.00m);
+                lPinPad.DeviceID = "IP://127.0.0.1:1";
+                var lResponses = Through("MPPG", s => s.ProcessEMVSRED(new[] { lPinPad, EMV(MTDeviceType.None, 2.00m), lNonOEM }));
+
+                Assert.Null(lResponses[2].MAGNEFLEXFaultException);
+                Assert.True(lResponses[2].TransactionOutput.IsTransactionApproved);
+                Assert.Contains("DFDF1A0100", Value(lResponses[2].TransactionOutput.TransactionOutputDetails, "BatchData"));
+            }
+            finally
+            {
+                lReader.Stop();
+            }
+        }
+
+        [Fact]
+        public void ReferenceIDThroughDecryptAndForwardReadsItsOwnFieldMap()
+        {
+            var lSale = Through("DecryptAndForward", s => s.ProcessCardSwipe(new[] { Swipe(MTDeviceType.PPSCRA, 6.00m) }))[0];
+            var lVoid = new ProcessReferenceIDRequest { TransactionInput = new ReferenceIDTransactionInput { TransactionType = TransactionType.VOID, Amount = 6.00m, ReferenceTransactionID = lSale.TransactionOutput.TransactionID } };
+            const string MAP = "DECRYPTANDFORWARD_PROCESSOR_FIELDMAP_AUTHCODE_REFERENCEID_VOID";
+            ConfigurationManager.AppSettings[MAP] = "/Response/TransactionID";
+            try
+            {
+                var lResponse = Through("DecryptAndForward", s => s.ProcessReferenceID(new[] { lVoid }))[0];
+
+                Assert.True(lResponse.TransactionOutput.IsTransactionApproved);
+                Assert.Equal(lResponse.TransactionOutput.TransactionID, lResponse.TransactionOutput.AuthCode);
+            }
+            finally
+            {
+                ConfigurationManager.AppSettings.Remove(MAP);
+            }
+        }
+
+        [Fact]
+        public void ManualCardOnAPinPadThatHangsUpKeepsTheDevicesFault()
+        {
+            // A PIN pad that acknowledges each command (report 01 [00][id]) and hangs up on manual entry (11).
+            var lListener = new TcpListener(IPAddress.Loopback, 0);
+            lListener.Start();
+            var lPad = System.Threading.Tasks.Task.Run(() =>
+            {
+                using (var lClient = lListener.AcceptTcpClient())
+                {
+                    var lStream = lClient.GetStream();
+                    byte[] lBuffer = new byte[256];
+                    for (int n; (n = lStream.Read(lBuffer, 0, lBuffer.Length)) > 0;)
+                    {
+                        for (int i = 0; i + 2 < n; i++)
+                        {
+                            if (lBuffer[i] == 0xC0 && lBuffer[i + 1] == 0x01)
+                            {
+                                if (lBuffer[i + 2] == 0x11)
+                                {
+                                    return;
+                                }
+                                lStream.Write(new byte[] { 0xC0, 0x02, 0x01, 0x00, lBuffer[i + 2], 0xC0 }, 0, 6);
+                            }
+                        }
+                    }
+                }
+            });
+            var lManual = Manual(MTDeviceType.PPSCRA);
+            lManual.DeviceID = "IP://127.0.0.1:" + ((IPEndPoint)lListener.LocalEndpoint).Port;
+
+            var lFault = Through("MPPG", s => s.ProcessManualCard(new[] { lManual }))[0].MAGNEFLEXFaultException;
+            lListener.Stop();
+
+            Assert.Equal("103", lFault.Code.Name);
+            Assert.Equal("Device Operation Timeout", lFault.Message);
         }
 
         [Fact]
@@ -187,6 +269,12 @@ namespace MAGNEFLEX.Tests.EndToEnd
                 Assert.Equal("104", lFault.Code.Name);
                 Assert.Equal("Device Open Failed", lFault.Message);
             }
+            var lService = new MAGNEFLEXService();
+            var lCommand = Command(MTDeviceType.PPSCRA, CommandType.NORMAL, RequestType.GET, "1A02");
+            var lTags = Tags(MTDeviceType.PPSCRA, RequestType.GET, TagOperation.READ_TAGS, "9F1A");
+            lCommand.DeviceID = lTags.DeviceID = lDead;
+            Assert.Equal("Device Open Failed", Assert.Throws<FaultException<MAGNEFLEXException>>(() => lService.RequestSendCommand(lCommand)).Message);
+            Assert.Equal("Device Open Failed", Assert.Throws<FaultException<MAGNEFLEXException>>(() => lService.RequestEMVTags(lTags)).Message);
         }
 
         [Fact]

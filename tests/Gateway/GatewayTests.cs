@@ -69,6 +69,7 @@ namespace MAGNEFLEX.Tests.Gateway
             var lSale = new Core.MAGNEFLEXService().ProcessToken(new[] { TokenSale(IssueToken()) })[0];
             Assert.Null(lSale.MAGNEFLEXFaultException);
             Assert.True(lSale.TransactionOutput.IsTransactionApproved);
+            Assert.Equal(12.50m, lSale.TransactionOutput.AuthorizedAmount);
 
             var lVoid = new Core.MAGNEFLEXService().ProcessReferenceID(new[] { Void(lSale.MagTranID) })[0];
             Assert.True(lVoid.TransactionOutput.IsTransactionApproved);
