@@ -31,18 +31,18 @@ namespace RENTEREL.Host.Service
             this.RENTERELHostServiceProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             this.RENTERELHostServiceInstaller = new System.ServiceProcess.ServiceInstaller();
             // 
-            // ServiceProcessInstaller1
+            // RENTERELHostServiceProcessInstaller
             // 
             this.RENTERELHostServiceProcessInstaller.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
             this.RENTERELHostServiceProcessInstaller.Password = null;
             this.RENTERELHostServiceProcessInstaller.Username = null;
             // 
-            // ServiceInstaller1
+            // RENTERELHostServiceInstaller
             // 
             this.RENTERELHostServiceInstaller.Description = "RENTEREL Host Service";
             this.RENTERELHostServiceInstaller.DisplayName = "RENTEREL Host Service";
             this.RENTERELHostServiceInstaller.ServiceName = "RENTERELHostService";
-            this.RENTERELHostServiceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
+            this.RENTERELHostServiceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.RENTERELHostServiceInstaller_AfterInstall);
             // 
             // ProjectInstaller
             // 

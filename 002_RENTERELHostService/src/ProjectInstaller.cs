@@ -16,7 +16,7 @@ namespace RENTEREL.Host.Service
             
         }
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void RENTERELHostServiceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
 
         }
