@@ -256,7 +256,7 @@ namespace MAGNEFLEX.Core
             m_MAGNEFLEXCommon.debugMessage("+ LoadRequestTemplate\n");
             string _strTemplate = "";
             string _Key = "";
-            string _TempKey = GetProcessorAPI();
+            string _ProcessorAPI = GetProcessorAPI();
 
             string _strTemplateFileName = "";
             try
@@ -360,7 +360,7 @@ namespace MAGNEFLEX.Core
                 // In XML mode the file is parsed and re-serialized through InnerXml. It must
                 // therefore be well-formed XML, and insignificant whitespace is not kept. Any
                 // other mode reads the file verbatim.
-                if (_TempKey.Equals("XML"))
+                if (_ProcessorAPI.Equals("XML"))
                 {
                     _xmlTemplate.Load(_strPath + "\\" + _strTemplateFileName);
                     _strTemplate = _xmlTemplate.InnerXml;
@@ -733,7 +733,6 @@ namespace MAGNEFLEX.Core
             try
             {
                 XmlNode _xmlNodeResult = null;
-                string _TempKey = GetProcessorAPI();
                 // A null XmlResolver stops the processor's reply from pulling in external DTDs or
                 // entities while it is parsed.
                 XmlDocument _xmlProcessorResponse = new XmlDocument { XmlResolver = null };
@@ -1244,14 +1243,14 @@ namespace MAGNEFLEX.Core
             m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:- Response\n");
             try
             {
-                string _TempKey = GetProcessorAPI();
-                m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:ProcessorAPI:" + _TempKey + "\n");
+                string _ProcessorAPI = GetProcessorAPI();
+                m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:ProcessorAPI:" + _ProcessorAPI + "\n");
 
-                if (_TempKey.Equals("XML"))
+                if (_ProcessorAPI.Equals("XML"))
                 {
                     _result = ProcessCardSwipeResponseXML(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
-                else if(_TempKey.Equals("JSON"))
+                else if(_ProcessorAPI.Equals("JSON"))
                 {
                     _result = ProcessCardSwipeResponseJSON(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
@@ -1450,14 +1449,14 @@ namespace MAGNEFLEX.Core
             m_MAGNEFLEXCommon.debugMessage(": ProcessManualCardResponse:- Response\n");
             try
             {
-                string _TempKey = GetProcessorAPI();
-                m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:ProcessorAPI:" + _TempKey + "\n");
+                string _ProcessorAPI = GetProcessorAPI();
+                m_MAGNEFLEXCommon.debugMessage(": ProcessCardSwipeResponse:ProcessorAPI:" + _ProcessorAPI + "\n");
 
-                if (_TempKey.Equals("XML"))
+                if (_ProcessorAPI.Equals("XML"))
                 {
                     _result = ProcessManualCardResponseXML(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
-                else if (_TempKey.Equals("JSON"))
+                else if (_ProcessorAPI.Equals("JSON"))
                 {
                     _result = ProcessManualCardResponseJSON(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
@@ -1788,14 +1787,14 @@ namespace MAGNEFLEX.Core
             ProcessReferenceIDResponse _response = lpResponse;
             try
             {
-                string _TempKey = GetProcessorAPI();
-                m_MAGNEFLEXCommon.debugMessage(": ProcessReferenceIDResponse:ProcessorAPI:" + _TempKey + "\n");
+                string _ProcessorAPI = GetProcessorAPI();
+                m_MAGNEFLEXCommon.debugMessage(": ProcessReferenceIDResponse:ProcessorAPI:" + _ProcessorAPI + "\n");
 
-                if (_TempKey.Equals("XML"))
+                if (_ProcessorAPI.Equals("XML"))
                 {
                     _response = ProcessReferenceIDResponseXML(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
-                else if (_TempKey.Equals("JSON"))
+                else if (_ProcessorAPI.Equals("JSON"))
                 {
                     _response = ProcessReferenceIDResponseJSON(lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
@@ -2206,14 +2205,14 @@ namespace MAGNEFLEX.Core
             ProcessEMVSREDResponse _response = lpResponse;
             try
             {
-                string _TempKey = GetProcessorAPI();
-                m_MAGNEFLEXCommon.debugMessage(": ProcessReferenceIDResponse:ProcessorAPI:" + _TempKey + "\n");
+                string _ProcessorAPI = GetProcessorAPI();
+                m_MAGNEFLEXCommon.debugMessage(": ProcessReferenceIDResponse:ProcessorAPI:" + _ProcessorAPI + "\n");
 
-                if (_TempKey.Equals("XML"))
+                if (_ProcessorAPI.Equals("XML"))
                 {
                     _response = ProcessEMVSREDResponseXML(lpFallbackIndicator, lpCardType, lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 } 
-                else if (_TempKey.Equals("JSON"))
+                else if (_ProcessorAPI.Equals("JSON"))
                 {
                     _response = ProcessEMVSREDResponseJSON(lpFallbackIndicator, lpCardType, lpFunctionType, lpTransactionType, lpResponse, lpProcessorResponse);
                 }
