@@ -2977,19 +2977,18 @@ namespace MAGNEFLEX.Core
                         {
                             XmlNode _xmlNodeResult = null;
                             XmlDocument _xmlProcessorResponse = new XmlDocument { XmlResolver = null };
-                            // Despite its name, this variable holds the earlier raw processor
-                            // reply, not a fallback indicator. It is parsed as XML whatever the
-                            // API setting.
-                            string _strFallbackIndicator = RetrieveKeyValue(lpPreviousEMVSREDResponse.TransactionOutput.TransactionOutputDetails, "ProcessorResponse");
-                            if (_strFallbackIndicator != null)
+                            // The earlier raw processor reply is parsed as XML whatever the API
+                            // setting.
+                            string _strPreviousResponse = RetrieveKeyValue(lpPreviousEMVSREDResponse.TransactionOutput.TransactionOutputDetails, "ProcessorResponse");
+                            if (_strPreviousResponse != null)
                             {
                                 m_MAGNEFLEXCommon.debugMessage(":ProcessEMVSREDTemplate:+ProcessorResponse\n");
                                 m_MAGNEFLEXCommon.debugMessage(":ProcessEMVSREDTemplate:\n");
-                                m_MAGNEFLEXCommon.debugMessage(_strFallbackIndicator + "\n");
+                                m_MAGNEFLEXCommon.debugMessage(_strPreviousResponse + "\n");
                                 m_MAGNEFLEXCommon.debugMessage("\n");
                                 m_MAGNEFLEXCommon.debugMessage(":ProcessEMVSREDTemplate:-ProcessorResponse\n");
                                 m_MAGNEFLEXCommon.debugMessage(":ProcessEMVSREDTemplate:+ProcessorResponse Cleanup\n");
-                                string _tempResponse = m_MAGNEFLEXProcessorAPI.CleanupResponse(_strFallbackIndicator, GetProcessorAPI());
+                                string _tempResponse = m_MAGNEFLEXProcessorAPI.CleanupResponse(_strPreviousResponse, GetProcessorAPI());
                                 m_MAGNEFLEXCommon.debugMessage(_tempResponse + "\n");
                                 m_MAGNEFLEXCommon.debugMessage(":ProcessEMVSREDTemplate:+ProcessorResponse Cleanup\n");
                                 _xmlProcessorResponse.LoadXml(_tempResponse);
