@@ -255,7 +255,7 @@ namespace MAGNEFLEX.Core
         {
             m_MAGNEFLEXCommon.debugMessage("+ LoadRequestTemplate\n");
             string _strTemplate = "";
-            string _Key = "";
+            string _strConfiguredFileName = "";
             string _ProcessorAPI = GetProcessorAPI();
 
             string _strTemplateFileName = "";
@@ -270,21 +270,20 @@ namespace MAGNEFLEX.Core
                     {
                         if (!lpFallbackIndicator.Equals("00"))
                         {
-                            // Here _Key holds the file name read from config, not the key. For
-                            // example, indicator "01" on a SALE tries
+                            // For example, indicator "01" on a SALE tries
                             // DECRYPTANDFORWARD_TEMPLATE_EMV_FALLBACK_01_SALE, then
                             // DECRYPTANDFORWARD_TEMPLATE_EMV_FALLBACK_SALE.
-                            _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + lpFallbackIndicator + "_" + GetTransactionType(lpTransactionType)];
-                            if (_Key != null)
+                            _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + lpFallbackIndicator + "_" + GetTransactionType(lpTransactionType)];
+                            if (_strConfiguredFileName != null)
                             {
-                                if (_Key.Length == 0)
+                                if (_strConfiguredFileName.Length == 0)
                                 {
-                                    _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + GetTransactionType(lpTransactionType)];
+                                    _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + GetTransactionType(lpTransactionType)];
                                 }
                             }
                             else
                             {
-                                _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + GetTransactionType(lpTransactionType)];
+                                _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_FALLBACK_" + GetTransactionType(lpTransactionType)];
                             }
                         }
                         else
@@ -293,16 +292,16 @@ namespace MAGNEFLEX.Core
                             {
                                 if (CardType.Length > 0)
                                 {
-                                    _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
+                                    _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
                                 }
                                 else
                                 {
-                                    _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                                    _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                                 }
                             }
                             else
                             {
-                                _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                                _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                             }
                         }
                     }
@@ -312,16 +311,16 @@ namespace MAGNEFLEX.Core
                         {
                             if (CardType.Length > 0)
                             {
-                                _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
+                                _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
                             }
                             else
                             {
-                                _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                                _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                             }
                         }
                         else
                         {
-                            _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                            _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                         }
                     }
                 }
@@ -331,25 +330,25 @@ namespace MAGNEFLEX.Core
                     {
                         if (CardType.Length > 0)
                         {
-                            _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
+                            _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + CardType + "_" + GetTransactionType(lpTransactionType)];
                         }
                         else
                         {
-                            _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                            _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                         }
                     }
                     else
                     {
-                        _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
+                        _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_TEMPLATE_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType)];
                     }
                 }
 
 
                 // Only null falls through to the type-only template. An empty value is used as the
                 // file name and fails when it is loaded.
-                if (_Key != null)
+                if (_strConfiguredFileName != null)
                 {
-                    _strTemplateFileName = _Key;
+                    _strTemplateFileName = _strConfiguredFileName;
                 }
                 else
                 {
@@ -401,17 +400,17 @@ namespace MAGNEFLEX.Core
         {
             m_MAGNEFLEXCommon.debugMessage("+ LoadDemoResponse\n");
             string _strTemplate = "";
-            string _Key = "";
+            string _strConfiguredFileName = "";
             string _strTemplateFileName = "";
             try
             {
                 XmlDocument _xmlTemplate = new XmlDocument();
                 string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
 
-                _Key = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_DEMO_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType) + "_RESPONSE"];
-                if (_Key != null)
+                _strConfiguredFileName = System.Configuration.ConfigurationManager.AppSettings["DECRYPTANDFORWARD_DEMO_" + GetFunctionAbbreviation(lpFunctionType) + "_" + GetTransactionType(lpTransactionType) + "_RESPONSE"];
+                if (_strConfiguredFileName != null)
                 {
-                    _strTemplateFileName = _Key;
+                    _strTemplateFileName = _strConfiguredFileName;
                 }
                 else
                 {
