@@ -443,9 +443,6 @@ namespace MAGNEFLEX.Core
             string _strTemp = null;
             try
             {
-                XmlDocument _xmlTemplate = new XmlDocument();
-                string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
-
                 if (lpFunctionType == MAGNEFLEXFunctionType.PROCESSEMVSRED)
                 {
                     if (lpFallbackIndicator != null)
@@ -2904,10 +2901,6 @@ namespace MAGNEFLEX.Core
 
             try
             {
-                string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
-                Guid _uniqueID = Guid.NewGuid();
-                String _strUniqueID = _uniqueID.ToString();
-
                 _strTemplate = LoadRequestTemplate(null, null, MAGNEFLEXFunctionType.PROCESSREFERENCEID, lpRequest.TransactionInput.TransactionType);
                 // LoadRequestTemplate returns text or throws, so this null check does not fire in
                 // practice.
@@ -2956,10 +2949,6 @@ namespace MAGNEFLEX.Core
 
             try
             {
-                string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
-                Guid _uniqueID = Guid.NewGuid();
-                String _strUniqueID = _uniqueID.ToString();
-
                 _strTemplate = LoadRequestTemplate(lpSmartCardResponse.TransactionOutput.FallbackIndicator, lpSmartCardResponse.TransactionOutput.CardType, MAGNEFLEXFunctionType.PROCESSEMVSRED, lpRequest.TransactionInput.TransactionType);
                 if (_strTemplate == null)
                 {
@@ -3116,10 +3105,6 @@ namespace MAGNEFLEX.Core
 
             try
             {
-                string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
-                Guid _uniqueID = Guid.NewGuid();
-                String _strUniqueID = _uniqueID.ToString();
-
                 _strTemplate = LoadRequestTemplate(null, null, MAGNEFLEXFunctionType.PROCESSCARDSWIPE, lpRequest.TransactionInput.TransactionType);
                 if (_strTemplate == null)
                 {
@@ -3158,10 +3143,6 @@ namespace MAGNEFLEX.Core
 
             try
             {
-                string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
-                Guid _uniqueID = Guid.NewGuid();
-                String _strUniqueID = _uniqueID.ToString();
-
                 _strTemplate = LoadRequestTemplate(null, null, MAGNEFLEXFunctionType.PROCESSMANUALCARD, lpRequest.TransactionInput.TransactionType);
                 if (_strTemplate == null)
                 {
@@ -3346,8 +3327,6 @@ namespace MAGNEFLEX.Core
                     // Demo timestamps use DateTime.ToString with the current culture, not the
                     // service's own format.
                     _response.TransactionUTCTimestamp = System.DateTime.UtcNow.ToString();
-                    XmlDocument _xmlTemplate = new XmlDocument();
-                    string _strPath = m_MAGNEFLEXCommon.getAssemblyDirectory();
                     string _strResponse = LoadDemoResponse(null, MAGNEFLEXFunctionType.PROCESSREFERENCEID, lpRequest.TransactionInput.TransactionType);
                     if (_strResponse != null)
                     {
