@@ -425,18 +425,18 @@ namespace MAGNEFLEX.Core
                 {
                     if (FIXED_ISSUERSCRIPT1 != null && FIXED_ISSUERSCRIPT1.Length > 0)
                     {
-                        byte[] lpLocalIssuerAuthenticationData2 = null;
-                        lpLocalIssuerAuthenticationData2 = m_MAGNEFLEXHelper.hexToByteArray(FIXED_ISSUERSCRIPT1);
-                        if (lpLocalIssuerAuthenticationData2 != null)
+                        byte[] lpFixedIssuerScriptTemplate1 = null;
+                        lpFixedIssuerScriptTemplate1 = m_MAGNEFLEXHelper.hexToByteArray(FIXED_ISSUERSCRIPT1);
+                        if (lpFixedIssuerScriptTemplate1 != null)
                         {
                             try
                             {
-                                m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerScriptTemplate1:IssuerScript11:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerAuthenticationData2));
-                                NSMTEMVTLVParser.MTEMVTLVParser lpMTEMVTLVParser1 = new NSMTEMVTLVParser.MTEMVTLVParser(lpLocalIssuerAuthenticationData2, false);
+                                m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerScriptTemplate1:IssuerScript11:" + m_MAGNEFLEXHelper.byteToHex(lpFixedIssuerScriptTemplate1));
+                                NSMTEMVTLVParser.MTEMVTLVParser lpMTEMVTLVParser1 = new NSMTEMVTLVParser.MTEMVTLVParser(lpFixedIssuerScriptTemplate1, false);
                                 lpLocalIssuerScriptTemplate1 = lpMTEMVTLVParser1.getIssuerAuthenticationData();
                                 if (lpLocalIssuerScriptTemplate1 == null)
                                 {
-                                    lpLocalIssuerScriptTemplate1 = lpLocalIssuerAuthenticationData2;
+                                    lpLocalIssuerScriptTemplate1 = lpFixedIssuerScriptTemplate1;
                                 }
                                 m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerAuthenticationData:IssuerScript11:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerScriptTemplate1));
                             }
@@ -495,19 +495,19 @@ namespace MAGNEFLEX.Core
                 {
                     if (FIXED_ISSUERSCRIPT2 != null && FIXED_ISSUERSCRIPT2.Length > 0)
                     {
-                        byte[] lpLocalIssuerAuthenticationData2 = null;
-                        lpLocalIssuerAuthenticationData2 = m_MAGNEFLEXHelper.hexToByteArray(FIXED_ISSUERSCRIPT2);
-                        if (lpLocalIssuerAuthenticationData2 != null)
+                        byte[] lpFixedIssuerScriptTemplate2 = null;
+                        lpFixedIssuerScriptTemplate2 = m_MAGNEFLEXHelper.hexToByteArray(FIXED_ISSUERSCRIPT2);
+                        if (lpFixedIssuerScriptTemplate2 != null)
                         {
                             try
                             {
-                                m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerScriptTemplate2:IssuerScript12:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerAuthenticationData2));
+                                m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerScriptTemplate2:IssuerScript12:" + m_MAGNEFLEXHelper.byteToHex(lpFixedIssuerScriptTemplate2));
 
-                                NSMTEMVTLVParser.MTEMVTLVParser lpMTEMVTLVParser1 = new NSMTEMVTLVParser.MTEMVTLVParser(lpLocalIssuerAuthenticationData2, false);
+                                NSMTEMVTLVParser.MTEMVTLVParser lpMTEMVTLVParser1 = new NSMTEMVTLVParser.MTEMVTLVParser(lpFixedIssuerScriptTemplate2, false);
                                 lpLocalIssuerScriptTemplate2 = lpMTEMVTLVParser1.getIssuerAuthenticationData();
                                 if (lpLocalIssuerScriptTemplate2 == null)
                                 {
-                                    lpLocalIssuerScriptTemplate2 = lpLocalIssuerAuthenticationData2;
+                                    lpLocalIssuerScriptTemplate2 = lpFixedIssuerScriptTemplate2;
                                 }
                                 m_MAGNEFLEXCommon.debugMessage(": BLL:GetIssuerAuthenticationData:IssuerScript12:" + m_MAGNEFLEXHelper.byteToHex(lpLocalIssuerScriptTemplate2));
                             }
@@ -805,12 +805,12 @@ namespace MAGNEFLEX.Core
                             {
                                 // eDynamo sends the ARPC twice, except in quick-chip mode, where
                                 // it is sent once.
-                                bool lpSendANRDTwice = true;
+                                bool lpSendARPCTwice = true;
                                 if (lpQwickChipMode == true)
                                 {
-                                    lpSendANRDTwice = false;
+                                    lpSendARPCTwice = false;
                                 }
-                                lpResponse = m_MTSCRAHelper.SendAcquirerResponse(lpARPCData, lpTimeout, lpSendANRDTwice);
+                                lpResponse = m_MTSCRAHelper.SendAcquirerResponse(lpARPCData, lpTimeout, lpSendARPCTwice);
                             }
                             else
                             {
@@ -1707,16 +1707,16 @@ namespace MAGNEFLEX.Core
                 // The SCRA close flag is true only when an ARQC was seen in this call.
                 m_MTSCRAHelper.closeDevice(isSCRAOpened);
             }
-            catch (MAGNEFLEXCommon.MAGNEFLEXFaultException eavex)
+            catch (MAGNEFLEXCommon.MAGNEFLEXFaultException ex)
             {
-                m_MAGNEFLEXCommon.debugMessage("- BLL:ProcessEMVSRED:" + eavex.Message);
+                m_MAGNEFLEXCommon.debugMessage("- BLL:ProcessEMVSRED:" + ex.Message);
                 m_MTPPSCRAHelper.clearAllData();
                 m_MTPPSCRAHelper.closeDevice(true);
                 m_MTSCRAHelper.clearAllData();
                 m_MTSCRAHelper.closeDevice(false);
                 
                 
-                throw eavex;
+                throw ex;
             }
             catch (Exception Ex)
             {
