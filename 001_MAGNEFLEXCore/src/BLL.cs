@@ -226,7 +226,7 @@ namespace MAGNEFLEX.Core
             public int Tones;
         }
         
-        public class PPSCRAParamsParams
+        public class RequestSmartCardSCRAParams
         {
             public string CurrencyCode;
             public byte ReportOptions;
@@ -240,7 +240,7 @@ namespace MAGNEFLEX.Core
             public string DeviceID;
             public FENLAFEN.MTConnectionType ConnectionType;
             public RequestSmartCardPPSCRAParams PPSCRAParams;
-            public PPSCRAParamsParams SCRAParams;
+            public RequestSmartCardSCRAParams SCRAParams;
             public int Options;
 
             public UserSelection[] UserSelection;
@@ -252,7 +252,7 @@ namespace MAGNEFLEX.Core
             {
                 ConnectionType = FENLAFEN.MTConnectionType.NONE;
                 PPSCRAParams = new RequestSmartCardPPSCRAParams();
-                SCRAParams = new PPSCRAParamsParams();
+                SCRAParams = new RequestSmartCardSCRAParams();
                 UserSelection = null;
             }
 
