@@ -608,7 +608,7 @@ namespace MAGNEFLEX.Core
                 if (lpNumberOfPaddedBytes != null)
                 {
                     // Only the first byte is used, so the padded-byte count is 0 to 255.
-                    lpResponse.TransactionOutput.NumberOfPaddedBytes = (int)lpNumberOfPaddedBytes[0];
+                    lpResponse.TransactionOutput.NumberOfPaddedBytes = lpNumberOfPaddedBytes[0];
                     m_MAGNEFLEXCommon.debugMessage(":BLL:ParseTLVResponse:NumberOfPaddedBytes=" + lpResponse.TransactionOutput.NumberOfPaddedBytes);
                 }
 
@@ -1726,7 +1726,7 @@ namespace MAGNEFLEX.Core
                 m_MTSCRAHelper.clearAllData();
                 m_MTSCRAHelper.closeDevice(false);
                 
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, (Convert.ToString(101)), Ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), Ex.Message, null);
             }
             m_MAGNEFLEXCommon.debugMessage("- BLL:ProcessEMVSRED:");
 
