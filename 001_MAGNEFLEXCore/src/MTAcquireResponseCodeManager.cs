@@ -1,6 +1,4 @@
 using System;
-using NSMTLIB;
-using NSMAGNEFLEXPROCESSORLIB;
 using NSMTEMVTLVParser;
 
 namespace MAGNEFLEX.Core

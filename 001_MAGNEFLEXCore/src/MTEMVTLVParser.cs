@@ -1,15 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-// Named by "using" lines only (MTAcquireResponseCodeManager); nothing is taken from them.
-namespace NSMTLIB
-{
-}
-
-namespace NSMAGNEFLEXPROCESSORLIB
-{
-}
-
 namespace NSMTEMVTLVParser
 {
     /// <summary>
