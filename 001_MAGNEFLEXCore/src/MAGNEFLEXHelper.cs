@@ -82,7 +82,7 @@ namespace MAGNEFLEX.Core
                     // rest.
                     if (((totalLength - i) > (modifyData.Length / 2)))
                     {
-                        argResult[argIndex] = (byte)0;
+                        argResult[argIndex] = 0;
                     }
                     else
                     {

@@ -311,7 +311,7 @@ namespace MAGNEFLEX.Core
                 command[++index] = 0xDF;
                 command[++index] = 0xDF;
                 command[++index] = 0x25;
-                command[++index] = (byte)((int)snLen);
+                command[++index] = snLen;
 
                 System.Buffer.BlockCopy(serial, 0, command, SerialIndex, snLen);
                 index += snLen;

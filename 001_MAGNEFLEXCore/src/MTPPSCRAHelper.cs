@@ -193,7 +193,7 @@ namespace MAGNEFLEX.Core
                                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:SendAcquirerResponse:Timeout");
                                     // The device signalled, but the send had already returned an
                                     // error code.
-                                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), "Device Operation Failed:ResultCode:" + iResult, null);
+                                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), "Device Operation Failed:ResultCode:" + iResult, null);
                                 }
                             }
                             else
@@ -202,7 +202,7 @@ namespace MAGNEFLEX.Core
                                 // treat it as the answer to this request.
                                 clearEMVData();
                                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:SendAcquirerResponse:Timeout");
-                                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), "Device Operation Timeout:Send Acquirer Response", null);
+                                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), "Device Operation Timeout:Send Acquirer Response", null);
                             }
                         }
                         else
@@ -221,7 +221,7 @@ namespace MAGNEFLEX.Core
                 {
                     clearEMVData();
                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:SendAcquirerResponse");
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
             }
             catch (MAGNEFLEXCommon.MAGNEFLEXFaultException ex)
@@ -233,7 +233,7 @@ namespace MAGNEFLEX.Core
             catch (Exception ex)
             {
                 m_MAGNEFLEXCommon.debugMessage("-MTPPSCRAHelper: SendAcquirerResponse");
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
 
             }
 
@@ -282,7 +282,7 @@ namespace MAGNEFLEX.Core
                     // default extra wait of 5 seconds is kept.
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
                     // The thread waits longer than the device's own timeout so that the device's
@@ -317,7 +317,7 @@ namespace MAGNEFLEX.Core
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestCardSwipe:Timeout");
                         clearAllData();
                         closeDevice(true);
-                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
 
                     }
                 }
@@ -326,7 +326,7 @@ namespace MAGNEFLEX.Core
                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestCardSwipe:Device Open Failed");
                     clearAllData();
                     closeDevice(true);
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
                 
                 if (lpbClearData == true)
@@ -348,7 +348,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestCardSwipe:Exception:" + ex.Message);
                 clearAllData();
                 closeDevice(true);
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
 
             }
             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestCardSwipe");
@@ -383,7 +383,7 @@ namespace MAGNEFLEX.Core
                     int threadWaitTimeout = DEFAULT_DEVICE_THREADWAITTIMEOUT;
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
                     try
@@ -396,7 +396,7 @@ namespace MAGNEFLEX.Core
                         if (m_MAGNEFLEXHelper.stringTo6Bytes(0x00, lpRequest.Amount, ref aTransAmount) == false)
                         {
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(105)), "Invalid Amount", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(105), "Invalid Amount", null);
                         }
 
                         //Release
@@ -405,7 +405,7 @@ namespace MAGNEFLEX.Core
                         if (m_MAGNEFLEXHelper.stringTo6Bytes(0x00, lpRequest.CashBack, ref aTransCash) == false)
                         {
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(106)), "Invalid Cashback", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(106), "Invalid Cashback", null);
                         }
                     }
                     catch (Exception ex)
@@ -448,14 +448,14 @@ namespace MAGNEFLEX.Core
                     {
 
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
-                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                     }
                 }
                 else
                 {
                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
 
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
             }
 
@@ -468,7 +468,7 @@ namespace MAGNEFLEX.Core
             catch (Exception ex)
             {
                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSmartCard");
             return response;
@@ -500,7 +500,7 @@ namespace MAGNEFLEX.Core
                     int threadWaitTimeout = DEFAULT_DEVICE_THREADWAITTIMEOUT;
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
 
@@ -525,7 +525,7 @@ namespace MAGNEFLEX.Core
 
                         closeDevice(true);
 
-                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                     }
                 }
                 else
@@ -534,7 +534,7 @@ namespace MAGNEFLEX.Core
 
                     closeDevice(true);
 
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
 
                 clearAllData();
@@ -552,7 +552,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSignature");
                 clearAllData();
                 closeDevice(true);
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSignature");
@@ -586,7 +586,7 @@ namespace MAGNEFLEX.Core
                     int threadWaitTimeout = DEFAULT_DEVICE_THREADWAITTIMEOUT;
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
                     // Replaced here so that a card event still outstanding from an earlier request
@@ -613,7 +613,7 @@ namespace MAGNEFLEX.Core
 
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand:ERROR_DEVICE_OPERATION_FAILED");
 
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(102)), "Device Operation Failed", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(102), "Device Operation Failed", null);
 
                         }
 
@@ -634,7 +634,7 @@ namespace MAGNEFLEX.Core
 
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand:ERROR_DEVICE_OPERATION_TIMEOUT");
 
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                         }
                         
                      
@@ -662,7 +662,7 @@ namespace MAGNEFLEX.Core
                         clearAllData();
                         closeDevice(closeDevice_endSession);
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand:INVALID Request Type");
-                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Invalid Request Type", null);
+                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Invalid Request Type", null);
                     }
 
 
@@ -671,7 +671,7 @@ namespace MAGNEFLEX.Core
                 else
                 {
                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand:Device Open Failed");
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
                
             }
@@ -688,7 +688,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand");
                 clearAllData();
                 closeDevice(closeDevice_endSession);
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestSendCommand");
@@ -719,7 +719,7 @@ namespace MAGNEFLEX.Core
                     int threadWaitTimeout = DEFAULT_DEVICE_THREADWAITTIMEOUT;
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
                     m_HandleSetEMVTagWaitComplete = new EventWaitHandle(false, EventResetMode.ManualReset);
@@ -731,14 +731,14 @@ namespace MAGNEFLEX.Core
                         m_MAGNEFLEXCommon.debugMessage(": MTPPSCRAHelper:RequestEMVTags:GET");
                         // A nonzero result means the request was not sent, so there is no tags
                         // event to wait for.
-                        int tResult = m_MTPPSCRA.requestGetEMVTags((int)lpRequest.TransactionInput.TagType, (int)lpRequest.TransactionInput.TagOperation, gTags, gTags.Length, (int)lpRequest.TransactionInput.DataBase, (int)lpRequest.TransactionInput.TransactionType, null);
+                        int tResult = m_MTPPSCRA.requestGetEMVTags(lpRequest.TransactionInput.TagType, lpRequest.TransactionInput.TagOperation, gTags, gTags.Length, lpRequest.TransactionInput.DataBase, lpRequest.TransactionInput.TransactionType, null);
 
                         if (tResult != 0)
                         {
                             clearAllData();
                             closeDevice(true);
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags Return Status="+ tResult + "");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(102)), "Device Operation Failed", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(102), "Device Operation Failed", null);
                         }
 
                         m_MAGNEFLEXCommon.debugMessage(": MTPPSCRAHelper:RequestEMVTags Status Code="+ m_MTPPSCRA.getStatusCode() + "");
@@ -758,7 +758,7 @@ namespace MAGNEFLEX.Core
                             clearAllData();
                             closeDevice(true);
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:Timeout");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                         }
 
                     }
@@ -767,14 +767,14 @@ namespace MAGNEFLEX.Core
                         //SET
                         m_MAGNEFLEXCommon.debugMessage(": MTPPSCRAHelper:RequestEMVTags:SET");
 
-                         int tResult = m_MTPPSCRA.requestSetEMVTags((int)lpRequest.TransactionInput.TagType, (int)lpRequest.TransactionInput.TagOperation, gTags, gTags.Length, (int)lpRequest.TransactionInput.DataBase, (int)lpRequest.TransactionInput.TransactionType, null);
+                         int tResult = m_MTPPSCRA.requestSetEMVTags(lpRequest.TransactionInput.TagType, lpRequest.TransactionInput.TagOperation, gTags, gTags.Length, lpRequest.TransactionInput.DataBase, lpRequest.TransactionInput.TransactionType, null);
                         
                          if (tResult != 0)
                         {
                             clearAllData();
                             closeDevice(true);
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags Return Status=" + tResult + "");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(102)), "Device Operation Failed", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(102), "Device Operation Failed", null);
                         }
 
                     m_MAGNEFLEXCommon.debugMessage(": MTPPSCRAHelper:RequestEMVTags Status Code=" + m_MTPPSCRA.getStatusCode() + "");
@@ -799,7 +799,7 @@ namespace MAGNEFLEX.Core
                             clearAllData();
                             closeDevice(true);
                             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:Timeout");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                         }
                    
         }
@@ -808,13 +808,13 @@ namespace MAGNEFLEX.Core
                         clearAllData();
                         closeDevice(true);
                         m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:INVALID Request Type");
-                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Invalid Request Type", null);
+                        throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Invalid Request Type", null);
                     }
                 }
                 else
                 {
                     m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags:Device Open Failed");
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
                
             }
@@ -830,7 +830,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags");
                 clearAllData();
                 closeDevice(true);
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             m_MAGNEFLEXCommon.debugMessage("- MTPPSCRAHelper:RequestEMVTags");
@@ -880,8 +880,8 @@ namespace MAGNEFLEX.Core
             m_SmartCardTransactionOutput.BatchData = null;
             m_SmartCardTransactionOutput.RawBatchData = null;
             m_SmartCardTransactionOutput.DataType = SmartCardDataType.UNKNOWN;
-            m_SmartCardTransactionOutput.OperationStatus = (int)(-1);
-            m_SmartCardTransactionOutput.ApprovalStatus = (int)(-1);
+            m_SmartCardTransactionOutput.OperationStatus = -1;
+            m_SmartCardTransactionOutput.ApprovalStatus = -1;
             m_SmartCardTransactionOutput.EMVSREDData = null;
             m_SmartCardTransactionOutput.EncryptionType = null;
             m_SmartCardTransactionOutput.DeviceSerialNumber = null;
@@ -1676,7 +1676,7 @@ namespace MAGNEFLEX.Core
                         if (response.TransactionOutput.ManualCardOutput.PPSCRAManualCardOutput.CardData.OperationStatus == (-1))
                         {
 
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
 
                         }
                     
@@ -1684,7 +1684,7 @@ namespace MAGNEFLEX.Core
                 }
                 else
                 {
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
 
             }
@@ -1702,7 +1702,7 @@ namespace MAGNEFLEX.Core
 
                 closeDevice(true);
 
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             return response;

@@ -150,7 +150,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:RequestCardSwipe:Exception:" + ex.Message);
                 clearAllData();
                 closeDevice(true);
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:RequestCardSwipe");
@@ -202,7 +202,7 @@ namespace MAGNEFLEX.Core
             catch (Exception ex)
             {
                 m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:SendAcquirerResponse");
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:SendAcquirerResponse");
@@ -248,7 +248,7 @@ namespace MAGNEFLEX.Core
                     int threadWaitTimeout = DEFAULT_DEVICE_THREADWAITTIMEOUT;
                     if (int.TryParse(DEVICE_THREADWAITTIMEOUT, out iWaitTime))
                     {
-                        threadWaitTimeout = (int)iWaitTime;
+                        threadWaitTimeout = iWaitTime;
                     }
 
                     // The command bytes follow the report id; an odd-length command is padded on
@@ -284,7 +284,7 @@ namespace MAGNEFLEX.Core
                         if ((tResult != 0) || (m_MTPPSCRA.getStatusCode() != 0))
                         {
                             m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:RequestSendExtendedCommand:ERROR_DEVICE_OPERATION_FAILED:" + tResult + ":" + m_MTPPSCRA.getStatusCode());
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(102)), "Device Operation Failed", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(102), "Device Operation Failed", null);
                         }
 
                         // Set by evDataReady on input report 0x30, or by a disconnect.
@@ -295,7 +295,7 @@ namespace MAGNEFLEX.Core
                         else
                         {
                             m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:RequestSendExtendedCommand:ERROR_DEVICE_OPERATION_TIMEOUT");
-                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(103)), "Device Operation Timeout", null);
+                            throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(103), "Device Operation Timeout", null);
                         }
                     }
 
@@ -304,7 +304,7 @@ namespace MAGNEFLEX.Core
                 else
                 {
                     m_MAGNEFLEXCommon.debugMessage("- MTSCRAHelper:RequestSendExtendedCommand:Device Open Failed");
-                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(104)), "Device Open Failed", null);
+                    throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(104), "Device Open Failed", null);
                 }
             }
             catch (MAGNEFLEXCommon.MAGNEFLEXFaultException ex)
@@ -323,7 +323,7 @@ namespace MAGNEFLEX.Core
                 {
                     closeDevice(true);
                 }
-                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString((int)(101)), ex.Message, null);
+                throw new MAGNEFLEXCommon.MAGNEFLEXFaultException(null, null, Convert.ToString(101), ex.Message, null);
             }
 
             if (lpbCloseDevice == true)
