@@ -259,7 +259,7 @@ namespace MAGNEFLEX.Core
         {
             m_MAGNEFLEXCommon.debugMessage("+ MTPPSCRAHelper:RequestCardSwipe");
 
-            BLL.RequestCardSwipeResponse response = new BLL.RequestCardSwipeResponse(); ;
+            BLL.RequestCardSwipeResponse response = new BLL.RequestCardSwipeResponse();
 
             response.TransactionOutput = new BLL.CardRequestTransactionOutput();
             response.TransactionOutput.CardSwipeOutput = new DeviceCardSwipeOutput();
@@ -364,7 +364,7 @@ namespace MAGNEFLEX.Core
         {
             m_MAGNEFLEXCommon.debugMessage("+ MTPPSCRAHelper:RequestSmartCard:QwickChipMode=" + (QwickChipMode  ? "true":"false"));
 
-            BLL.RequestSmartCardResponse response = new BLL.RequestSmartCardResponse(); ;
+            BLL.RequestSmartCardResponse response = new BLL.RequestSmartCardResponse();
 
             
             try
@@ -483,8 +483,7 @@ namespace MAGNEFLEX.Core
             m_MAGNEFLEXCommon.debugMessage("+ MTPPSCRAHelper:RequestSignature");
 
             RequestSignatureResponse response = new RequestSignatureResponse();
-            response.TransactionOutput = new RequestSignatureTransactionOutput()
-            ;
+            response.TransactionOutput = new RequestSignatureTransactionOutput();
             try
             {
                 this.openDevice(lpRequest.DeviceID);
@@ -1229,8 +1228,7 @@ namespace MAGNEFLEX.Core
 
             if (lpData != null)
             {
-                string strData = "";
-                strData = m_MAGNEFLEXHelper.byteToHex(lpData);
+                string strData = m_MAGNEFLEXHelper.byteToHex(lpData);
                 
                 // Any other data is logged and ignored, and it does not signal, so the wait goes
                 // on for the real reply. Null data still signals, leaving the reply empty.
@@ -1632,7 +1630,7 @@ namespace MAGNEFLEX.Core
         /// </summary>
         public BLL.RequestManualCardResponse RequestManualCard(BLL.RequestManualCardRequest lpRequest)
         {
-            BLL.RequestManualCardResponse response = new BLL.RequestManualCardResponse(); ; ;
+            BLL.RequestManualCardResponse response = new BLL.RequestManualCardResponse();
 
             response.TransactionOutput = new BLL.ManualCardRequestTransactionOutput();
             response.TransactionOutput.ManualCardOutput = new DeviceManualCardOutput();
