@@ -16,7 +16,7 @@ namespace MAGNEFLEX.Core
             return ret;
         }
 
-        private string hexToString(string hexString)
+        private string padToEvenLength(string hexString)
         {
             // An odd-length string gets a leading zero so each byte keeps two hex digits.
             if (hexString.Length % 2 == 1)
@@ -73,7 +73,7 @@ namespace MAGNEFLEX.Core
 
             try
             {
-                modifyData = hexToString(argData);
+                modifyData = padToEvenLength(argData);
 
                 for (int i = 0; i < totalLength; i++)
                 {

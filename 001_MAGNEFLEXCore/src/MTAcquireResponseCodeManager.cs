@@ -29,7 +29,7 @@ namespace MAGNEFLEX.Core
 
             byte[] retBuffer = null;
 
-            bool isAppend71 = true;
+            bool isAppend8A = true;
             bool isAppend91 = false;
 
             // When the authentication data already holds an 8A or 91 element, it is copied as is
@@ -42,12 +42,12 @@ namespace MAGNEFLEX.Core
                 {
                     try
                     {
-                        MTEMVTLVParser m_MTEMVTLVParser = new MTEMVTLVParser(issuerAuthenciationData, false);
-                        if (m_MTEMVTLVParser != null)
+                        MTEMVTLVParser parser = new MTEMVTLVParser(issuerAuthenciationData, false);
+                        if (parser != null)
                         {
-                            if (m_MTEMVTLVParser.getValueForTag("8A") != null)
+                            if (parser.getValueForTag("8A") != null)
                             {
-                                isAppend71 = false;
+                                isAppend8A = false;
                                 isAppend91 = false;
                             }
                         }
@@ -58,10 +58,10 @@ namespace MAGNEFLEX.Core
 
                     try
                     {
-                        MTEMVTLVParser m_MTEMVTLVParser = new MTEMVTLVParser(issuerAuthenciationData, false);
-                        if (m_MTEMVTLVParser != null)
+                        MTEMVTLVParser parser = new MTEMVTLVParser(issuerAuthenciationData, false);
+                        if (parser != null)
                         {
-                            if (m_MTEMVTLVParser.getValueForTag("91") != null)
+                            if (parser.getValueForTag("91") != null)
                             {
                                 isAppend91 = false;
                             }
@@ -130,7 +130,7 @@ namespace MAGNEFLEX.Core
                 m_MAGNEFLEXCommon.debugMessage(" : MTAcquireResponseCodeManager:Build Approval");
 
                 //Build 8A value
-                if (isAppend71)
+                if (isAppend8A)
                 {
                     data[index++] = 0x8A;
                     data[index++] = 2;

@@ -241,7 +241,7 @@ namespace MAGNEFLEX.Core
             return response;
         }
 
-        private BLL.SmartCardTransactionOutput getSmartCardTRANSACTIONOutput()
+        private BLL.SmartCardTransactionOutput getSmartCardTransactionOutput()
         {
             return m_SmartCardTransactionOutput;
         }
@@ -1642,13 +1642,13 @@ namespace MAGNEFLEX.Core
                 {
                     clearAllData();
 
-                    int iWaitTime = 0;
+                    int iStatusCode = 0;
                     //Release
                     m_HandleCardDataWaitComplete = new EventWaitHandle(false, EventResetMode.ManualReset);
 
-                    // iWaitTime is passed by ref and comes back holding the library's status code,
-                    // which is returned as iStatusCode.
-                    m_MTPPSCRA.requestManualCardData(lpRequest.WaitTime, lpRequest.PPSCRAParams.Tones, lpRequest.PPSCRAParams.Options, ref iWaitTime);
+                    // iStatusCode is passed by ref and comes back holding the library's status code,
+                    // which the output returns under the same name.
+                    m_MTPPSCRA.requestManualCardData(lpRequest.WaitTime, lpRequest.PPSCRAParams.Tones, lpRequest.PPSCRAParams.Options, ref iStatusCode);
                      
                       // The result of the wait is not checked. A timeout is detected below by the
                       // card operation status still being -1.
@@ -1660,7 +1660,7 @@ namespace MAGNEFLEX.Core
                         response.TransactionOutput.ManualCardOutput.PPSCRAManualCardOutput.CardData.CardStatus = m_CardData.Card.CardStatus;
                         response.TransactionOutput.ManualCardOutput.PPSCRAManualCardOutput.CardData.OperationStatus = m_CardData.Card.CardOperationStatus;
                         response.TransactionOutput.ManualCardOutput.DeviceSN = m_CardData.Card.SerialNumber;
-                        response.TransactionOutput.ManualCardOutput.iStatusCode = iWaitTime;
+                        response.TransactionOutput.ManualCardOutput.iStatusCode = iStatusCode;
                         response.TransactionOutput.ManualCardOutput.KSN = m_CardData.Card.KSN;
                         response.TransactionOutput.ManualCardOutput.MagnePrint = m_CardData.Card.EncMP;
                         response.TransactionOutput.ManualCardOutput.MagnePrintStatus = m_CardData.Card.MPSTS;
