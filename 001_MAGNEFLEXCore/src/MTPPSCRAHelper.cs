@@ -1652,7 +1652,7 @@ namespace MAGNEFLEX.Core
                      
                       // The result of the wait is not checked. A timeout is detected below by the
                       // card operation status still being -1.
-                      m_HandleCardDataWaitComplete.WaitOne((lpRequest.WaitTime + 5) * 1000);
+                      m_HandleCardDataWaitComplete.WaitOne((lpRequest.WaitTime + DEFAULT_DEVICE_THREADWAITTIMEOUT) * 1000);
 
                       response.TransactionOutput.ManualCardOutput.PPSCRAManualCardOutput.CardData = m_CardData;
                         response.TransactionOutput.ManualCardOutput.PPSCRAManualCardOutput.CardData.Card = m_CardData.Card;
