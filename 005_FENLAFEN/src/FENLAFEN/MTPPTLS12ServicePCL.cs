@@ -145,10 +145,10 @@ namespace FENLAFEN
                 upperAddress = upperAddress.Substring(0, colon);
             }
 
-            int backSlash = upperAddress.IndexOfAny(new char[] { '/', '\\' });
-            if (backSlash >= 0)
+            int slash = upperAddress.IndexOfAny(new char[] { '/', '\\' });
+            if (slash >= 0)
             {
-                upperAddress = upperAddress.Substring(0, backSlash);
+                upperAddress = upperAddress.Substring(0, slash);
             }
 
             ip_address = upperAddress;
@@ -158,9 +158,8 @@ namespace FENLAFEN
 
         protected override void getResponse(UInt32 responseId)
         {
-            // The cast keeps only the low byte of responseId, e.g. 0x1234 sends 0x34. The leading
-            // 0x00 matches SliperBytes.GetFeatureByte.
-            tls12Device.Send(OutFilter.Convert(new byte[] { 0x00, (byte)responseId }));
+            // The cast keeps only the low byte of responseId, e.g. 0x1234 sends 0x34.
+            tls12Device.Send(OutFilter.Convert(new byte[] { (byte)SliperBytes.GetFeatureByte, (byte)responseId }));
         }
     }
 }
