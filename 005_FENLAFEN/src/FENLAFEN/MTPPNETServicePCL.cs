@@ -33,7 +33,7 @@ namespace FENLAFEN {
         {
             if (m_commandDataHandler != null)
             {
-                m_commandDataHandler.Invoke ((e.ToList().Skip (1)).ToArray ());
+                m_commandDataHandler.Invoke (e.Skip (1).ToArray ());
             }
         }
 

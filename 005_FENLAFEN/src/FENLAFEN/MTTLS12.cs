@@ -243,8 +243,7 @@ namespace FENLAFEN
         /// </summary>
         public async Task<Boolean> Send(String hex)
         {
-            var response = await Send(TelsaLio.utils.HexStringToByteArray(hex));
-            return response;
+            return await Send(TelsaLio.utils.HexStringToByteArray(hex));
         }
 
     }
