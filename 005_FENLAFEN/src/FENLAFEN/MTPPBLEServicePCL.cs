@@ -45,9 +45,7 @@ namespace FENLAFEN {
 
                 if (responseByte > 0)
                 {
-                    byte[] responseData = null;
-
-                        responseData = m_bleDevice.ReadData();
+                    byte[] responseData = m_bleDevice.ReadData();
 
                     if (responseData != null && responseData.Length > 0)
                     {
@@ -77,8 +75,6 @@ namespace FENLAFEN {
             {
                 List<MTDeviceInformation> devices = new List<MTDeviceInformation> ();
 
-                int n = 0;
-
                 foreach (FENLAFEN.WindowsBLE.BLEDeviceInformation d in deviceList)
                 {
                     if (d != null)
@@ -87,8 +83,6 @@ namespace FENLAFEN {
 
                         if (device != null)
                         {
-                            n++;
-
                             device.Name = d.FriendlyName;
                             device.Address = d.DevicePath;
                             devices.Add(device);
@@ -134,8 +128,6 @@ namespace FENLAFEN {
         {
             if (m_bleDevice != null)
             {
-                MTServiceState state = m_state;
-
                 setState(MTServiceState.SERVICE_DISCONNECTING);
                 
                 m_bleDevice.Close();
