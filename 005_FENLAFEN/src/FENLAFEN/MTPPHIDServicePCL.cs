@@ -147,13 +147,13 @@ namespace FENLAFEN {
 
                         byte[] response = new byte[64];
 
-                        if (command[0] == 0x01)
+                        if (command[0] == MTPPSCRAConstants.OPERATION_SET)
                         {
-                            response[0] = 0x01;
+                            response[0] = ACK_RESPONSE_ID;
                             response[1] = 0;
                             response[2] = 0x1a;
                         }
-                        else if (command[0] == 0x00)
+                        else if (command[0] == MTPPSCRAConstants.OPERATION_GET)
                         {
                             response[1] = 0x1a;
 
