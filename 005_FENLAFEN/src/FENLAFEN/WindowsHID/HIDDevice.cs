@@ -299,7 +299,7 @@ namespace FENLAFEN.WindowsHID
             {
                 try
                 {
-                    Byte[] buf = BuildFeatureReporData(data);
+                    Byte[] buf = BuildFeatureReportData(data);
                     // The whole padded report of m_featureReportLength + 1 bytes is sent; data[0]
                     // becomes the first byte, which HID uses as the report ID.
                     isSuccess = HidD_SetFeature(m_hHandle, buf, buf.Length);
@@ -329,7 +329,7 @@ namespace FENLAFEN.WindowsHID
                     {
                         byte[] inputBuffer = new byte[iDataLength];
                         Array.Copy(buf, 0, inputBuffer, 0, iDataLength);
-                        this.HandleFeatureReportDataReceived((byte[])inputBuffer);
+                        this.HandleFeatureReportDataReceived(inputBuffer);
                     }
                 }
                 catch (Exception )
@@ -345,7 +345,7 @@ namespace FENLAFEN.WindowsHID
         /// front. Longer data makes Array.Copy throw, which SetFeatureReport swallows and reports
         /// as false.
         /// </summary>
-        protected byte[] BuildFeatureReporData(byte[] data)
+        protected byte[] BuildFeatureReportData(byte[] data)
         {
             byte[] buf = new byte[m_featureReportLength + 1];
             Array.Clear(buf, 0, buf.Length);
@@ -413,9 +413,9 @@ namespace FENLAFEN.WindowsHID
             {
                 for (int i = 0; i < nPidArray.Length; i++)
                 {
-                    string strDevPath_1 = String.Format("vid_{0:x4}&pid_{1:x4}", nVid, nPidArray[i]);
+                    string strSearch = String.Format("vid_{0:x4}&pid_{1:x4}", nVid, nPidArray[i]);
 
-                    if (strDevicePath.IndexOf(strDevPath_1) >= 0)
+                    if (strDevicePath.IndexOf(strSearch) >= 0)
                     {
                         iWhichPIDMatchedDevicePath = i;
                         break;
@@ -455,24 +455,22 @@ namespace FENLAFEN.WindowsHID
                     int iFoundPIDIndex = getDevicePidIndex(strDevicePath, nVid, nPidArray);
                     if (iFoundPIDIndex >= 0)
                     {
-                        HIDDeviceInformation lsn_pp_ldi = new HIDDeviceInformation();
-                        Win32Device.DevPropKey devPropKey;
-                        devPropKey.fmtid = new Guid(0x4340a6c5, 0x93fa, 0x4706, 0x97, 0x2c, 0x7b, 0x64, 0x80, 0x08, 0xa5, 0xa7);
-                        devPropKey.pid = 2;
+                        HIDDeviceInformation deviceInformation = new HIDDeviceInformation();
+                        Win32Device.DevPropKey devPropKey = Win32Device.DEVPKEY_Device_Node_Status;
                         UInt32 devPropType = 0;
                         byte[] DeviceGuid = new byte[16];
                         UInt32 propSize = 16;
                         Win32Device.SetupDiGetDevicePropertyW(saveDevInfo, ref devInfoData, ref devPropKey, ref devPropType, DeviceGuid, 16, ref propSize, 0);
 
-                        lsn_pp_ldi.DevicePath = strDevicePath;
-                        lsn_pp_ldi.ProductId = nPidArray[iFoundPIDIndex];
+                        deviceInformation.DevicePath = strDevicePath;
+                        deviceInformation.ProductId = nPidArray[iFoundPIDIndex];
                         // No read/write access and shared, so a pad already opened exclusively by
                         // Open still answers the string queries.
                         IntPtr DeviceHandle = Win32Device.CreateFile(strDevicePath, 0, (UInt32)(Win32Device.ShareModes.FileShareRead | Win32Device.ShareModes.FileShareWrite), IntPtr.Zero, Win32Device.OPEN_EXISTING, Win32Device.FILE_FLAG_OVERLAPPED, IntPtr.Zero);
                         StringBuilder strBuild = new StringBuilder(128);
                         if (HidD_GetProductString(DeviceHandle, strBuild, 128))
                         {
-                            lsn_pp_ldi.FriendlyName = strBuild.ToString();
+                            deviceInformation.FriendlyName = strBuild.ToString();
                         }
 
                         // The product name is kept here because strBuild is overwritten next; it
@@ -483,13 +481,13 @@ namespace FENLAFEN.WindowsHID
                         {
                             // A serial number, when present, replaces the product string as
                             // FriendlyName.
-                            lsn_pp_ldi.FriendlyName = strBuild.ToString();
+                            deviceInformation.FriendlyName = strBuild.ToString();
                         }
 
                         // Unique ID Index
                         if (HidD_GetIndexedString(DeviceHandle, 6, strBuild, 128))
                         {
-                            lsn_pp_ldi.HardwareId = strBuild.ToString();
+                            deviceInformation.HardwareId = strBuild.ToString();
                         }
 
                         Win32Device.CloseHandle(DeviceHandle);
@@ -500,13 +498,13 @@ namespace FENLAFEN.WindowsHID
                         int count = 0;
                         foreach (HIDDeviceInformation ldi1 in ldi_list)
                         {
-                            if (ldi1.FriendlyName == lsn_pp_ldi.FriendlyName)
+                            if (ldi1.FriendlyName == deviceInformation.FriendlyName)
                             {
                                 count++;
-                                lsn_pp_ldi.FriendlyName = String.Concat(strReturn_ProductName, " ", count);
+                                deviceInformation.FriendlyName = String.Concat(strReturn_ProductName, " ", count);
                             }
                         }
-                        ldi_list.Add(lsn_pp_ldi);
+                        ldi_list.Add(deviceInformation);
                     }
                 }
             }

@@ -55,7 +55,7 @@ namespace FENLAFEN.WindowsHID
                         if (data.Length >= 2)
                         {
                             StringBuilder strToken = new StringBuilder(64);
-                            switch ((int)data[1])
+                            switch (data[1])
                             {
                                 case 0:
                                     break;
