@@ -298,9 +298,7 @@ namespace FENLAFEN.WindowsBLE
         /// </summary>
         protected IntPtr OpenFile(string path)
         {
-            IntPtr hDevice = IntPtr.Zero;
-
-            hDevice = CreateFile(
+            return CreateFile(
                 path,
                 DesiredAccess.GenericRead | DesiredAccess.GenericWrite,
                 ShareModes.FileShareRead | ShareModes.FileShareWrite,
@@ -308,8 +306,6 @@ namespace FENLAFEN.WindowsBLE
                 CreationDisposition.OpenExisting,
                 0,
                 IntPtr.Zero);
-
-            return hDevice;
         }
 
         /// <summary>
@@ -453,7 +449,7 @@ namespace FENLAFEN.WindowsBLE
 
             IntPtr hcontext = new IntPtr(0);
             IntPtr hBTGATTEvent = new IntPtr(0);
-            UInt32 eventFlags = 2;
+            UInt32 eventFlags = BluetoothGattFlagConnectionAuthenticated;
 
             this.m_gattEventCallBack = new BthLeGattEventCallback(GattEventCallback);
             if (BluetoothGATTRegisterEvent(
@@ -486,7 +482,7 @@ namespace FENLAFEN.WindowsBLE
 
             IntPtr ptrCharacteristic = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BthLeGattCharacteristic)));
             Marshal.StructureToPtr(characteristic, ptrCharacteristic, false);
-            var result = BluetoothGATTGetDescriptors(m_hGattService, ptrCharacteristic, 0, hcontext, ref countDescriptors, 2);
+            var result = BluetoothGATTGetDescriptors(m_hGattService, ptrCharacteristic, 0, hcontext, ref countDescriptors, BluetoothGattFlagConnectionAuthenticated);
             if (result != HRESULT_SUCCESS)
             {
                 result = BluetoothGATTGetDescriptors(m_hGattService, ptrCharacteristic, 0, hcontext, ref countDescriptors, BLUETOOTH_GATT_FLAG_NONE);
@@ -502,7 +498,7 @@ namespace FENLAFEN.WindowsBLE
                     countDescriptors,
                     dataPtr,
                     ref countReceivedDescriptors,
-                    2);
+                    BluetoothGattFlagConnectionAuthenticated);
                 if (countReceivedDescriptors > 0)
                 {
                     // Only the first descriptor is read and used as the configuration descriptor.
@@ -516,7 +512,7 @@ namespace FENLAFEN.WindowsBLE
                     result = BluetoothGATTSetDescriptorValue(m_hGattService, ref gattDescriptors[0], ref descriptorValue, BLUETOOTH_GATT_FLAG_NONE);
                     if (result != HRESULT_SUCCESS)
                     {
-                        result = BluetoothGATTSetDescriptorValue(m_hGattService, ref gattDescriptors[0], ref descriptorValue, 2);
+                        result = BluetoothGATTSetDescriptorValue(m_hGattService, ref gattDescriptors[0], ref descriptorValue, BluetoothGattFlagConnectionAuthenticated);
                     }
                     if (result == HRESULT_SUCCESS)
                     {
@@ -540,7 +536,7 @@ namespace FENLAFEN.WindowsBLE
             IntPtr hcontext = new IntPtr(0);
             IntPtr ptrCharacteristic = Marshal.AllocHGlobal(Marshal.SizeOf(characteristic));
             Marshal.StructureToPtr(characteristic, ptrCharacteristic, false);
-            UInt32 eventFlags = 4;
+            UInt32 eventFlags = BluetoothGattFlagForceReadFromDevice;
             valueDataSize = 0x2000;
             if (valueDataSize > 0)
             {
@@ -549,7 +545,7 @@ namespace FENLAFEN.WindowsBLE
                 try
                 {
                     ushort countEvents = 0;
-                    var result = BluetoothGATTGetCharacteristicValue(m_hGattService, ptrCharacteristic, (UInt32)valueDataSize, dataPtr, ref countEvents, eventFlags);
+                    var result = BluetoothGATTGetCharacteristicValue(m_hGattService, ptrCharacteristic, valueDataSize, dataPtr, ref countEvents, eventFlags);
                     if (countEvents > 0)
                     {
                         characteristicValue = (BthLeGattCharacteristicValue)Marshal.PtrToStructure(dataPtr, typeof(BthLeGattCharacteristicValue));
@@ -883,7 +879,7 @@ namespace FENLAFEN.WindowsBLE
                             IntPtr hDevInfoSet2 = SetupDiGetClassDevsW(ref hidUUID, device.ParentInstanceId, IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
                             DevInfoData devInfoData2 = new DevInfoData();
                             devInfoData2.Size = (UInt32)Marshal.SizeOf(devInfoData2);
-                            if (SetupDiEnumDeviceInfo(hDevInfoSet2, (UInt32)0, ref devInfoData2))
+                            if (SetupDiEnumDeviceInfo(hDevInfoSet2, 0, ref devInfoData2))
                             {
                                 device.FriendlyName = Win32DeviceHelper.GetDeviceRegistryProperty(hDevInfoSet2, ref devInfoData2, SPDRP_FRIENDLYNAME);
                             }
