@@ -116,8 +116,8 @@ namespace FENLAFEN
         public static readonly Guid UUID_SCRA_BLE_DEVICE_INTERFACE = new Guid("781aee18-7733-4ce4-add0-91f41c67b592");
 
         /// <summary>
-        /// The first commit does not give the pad's GATT service and characteristic UUIDs; these
-        /// are the project's own, and a pad must offer them for the BLE path to find it.
+        /// The pad's GATT service and characteristic UUIDs, the project's own; a pad must offer
+        /// them for the BLE path to find it.
         /// </summary>
         public static readonly Guid UUID_PPSCRA_BLE_DEVICE_READER_SERVICE = new Guid("68f953a8-848d-48b4-943d-ce3f24f8fd9c");
         public static readonly Guid UUID_PPSCRA_BLE_DEVICE_WRITE_LEN = new Guid("5f70af11-26cd-42ad-9aed-9cc0ff380001");

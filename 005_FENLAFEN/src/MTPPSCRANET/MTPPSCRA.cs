@@ -371,7 +371,7 @@ namespace MTPPSCRANET
         }
 
         /// <summary>
-        /// Sends lpData as 10 blocks; stops at the first block the device refuses.
+        /// Sends lpData in host data blocks (10); stops at the first block the device refuses.
         /// </summary>
         private int sendDataBlocks(byte[] lpData, int lpLength)
         {
