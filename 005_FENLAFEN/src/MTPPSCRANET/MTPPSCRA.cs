@@ -371,7 +371,8 @@ namespace MTPPSCRANET
         }
 
         /// <summary>
-        /// Sends lpData in host data blocks (10); stops at the first block the device refuses.
+        /// Sends lpData in host data blocks (command 0x10) of up to DATA_BLOCK_SIZE bytes; stops at
+        /// the first block the device refuses.
         /// </summary>
         private int sendDataBlocks(byte[] lpData, int lpLength)
         {
