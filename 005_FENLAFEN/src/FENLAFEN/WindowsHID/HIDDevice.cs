@@ -373,10 +373,10 @@ namespace FENLAFEN.WindowsHID
             // Matches paths such as "vid_0801&pid_0011": four lowercase hex digits each, compared
             // case-sensitively, so the device path must use lowercase.
             string strSearch = string.Format("vid_{0:x4}&pid_{1:x4}", nVid, nPid);
-            Guid gHidGUID2;
-            HidD_GetHidGuid(out gHidGUID2);
+            Guid gHidGUID;
+            HidD_GetHidGuid(out gHidGUID);
 
-            IntPtr saveDevInfo = Win32Device.SetupDiGetClassDevs(ref gHidGUID2, null, IntPtr.Zero, Win32Device.DIGCF_PRESENT | Win32Device.DIGCF_INTERFACEDEVICE);
+            IntPtr saveDevInfo = Win32Device.SetupDiGetClassDevs(ref gHidGUID, null, IntPtr.Zero, Win32Device.DIGCF_PRESENT | Win32Device.DIGCF_INTERFACEDEVICE);
             try
             {
                 Win32Device.DeviceInterfaceData did = new Win32Device.DeviceInterfaceData();
@@ -385,7 +385,7 @@ namespace FENLAFEN.WindowsHID
 
                 // Enumeration ends when SetupDiEnumDeviceInterfaces returns false. The first
                 // matching path wins, and null means there was no match.
-                for (int i = 0; Win32Device.SetupDiEnumDeviceInterfaces(saveDevInfo, 0, ref gHidGUID2, (uint)i, ref did); i++)
+                for (int i = 0; Win32Device.SetupDiEnumDeviceInterfaces(saveDevInfo, 0, ref gHidGUID, (uint)i, ref did); i++)
                 {
                     String strPath = Win32DeviceHelper.GetDevicePath(saveDevInfo, ref did);
 
